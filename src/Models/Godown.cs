@@ -1,0 +1,4 @@
+namespace IxroVio.Models;
+
+// A named stock location (a factory, a shop, a warehouse...).
+public sealed record Godown(int Id, string SyncId, string Name, bool IsArchived);
