@@ -161,7 +161,7 @@ public sealed class ProductRepository
         // negative figure is passed through as a negative opening move. It shares the transaction,
         // so a failed move also undoes the product and the item number.
         if (trackStock && openingStock != 0)
-            StockRepository.InsertMove(_db, tx, id, openingStock, StockMoveKind.Opening, purchasePrice: purchasePrice, note: "Opening stock");
+            StockRepository.InsertMove(_db, tx, id, openingStock, StockMoveKind.Opening, null, null, purchasePrice, "Opening stock");
         tx.Commit();
         return id;
     }
@@ -351,7 +351,7 @@ public sealed class ProductRepository
         // A zero correction writes no ledger row at all.
         if (delta == 0) return;
         using var tx = _db.BeginTransaction();
-        StockRepository.InsertMove(_db, tx, productId, delta, StockMoveKind.Adjustment, note: reason);
+        StockRepository.InsertMove(_db, tx, productId, delta, StockMoveKind.Adjustment, null, null, null, reason ?? string.Empty);
         tx.Commit();
     }
 

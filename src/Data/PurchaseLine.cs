@@ -19,6 +19,9 @@ public sealed class PurchaseLine
     public TaxMode TaxMode { get; set; }
     public double DiscountAmount { get; set; }
 
+    /// <summary>Whether the line carries a batch number or an expiry, and so lands in a batch.</summary>
+    public bool HasBatch => BatchNo.Trim().Length > 0 || ExpiryDate is not null;
+
     /// <summary>
     /// Quantity is taken as already being in base units; the chosen Unit's factor is not applied
     /// here.

@@ -165,11 +165,11 @@ public sealed class ReportRepository
             if (v > 0) owedToYou += v; else youOwe += -v;
 
         return new BalanceSheet(
-            StockValue: countsStock ? StockValue() : 0,
+            StockAtCost: countsStock ? StockValue() : 0,
             CountsStock: countsStock,
-            OwedToYou: owedToYou,
-            YouOwe: youOwe,
-            NetTrading: Summary(from, to).Net);
+            OwedToShop: owedToYou,
+            OwedByShop: youOwe,
+            PeriodNet: Summary(from, to).Net);
     }
 
     public double StockValue()

@@ -467,7 +467,7 @@ public sealed class SaleRepository
     {
         // Inactive products are included so that a bill selling a product later retired can still
         // be read back.
-        var byId = products.ListAll(includeInactive: true).ToDictionary(p => p.Product.Id);
+        var byId = products.ListAll(includeArchived: true).ToDictionary(p => p.Product.Id);
         var lines = new List<DraftLine?>();
         using var cmd = _db.Command(
             "SELECT product_id, qty, rate, discount_amount, tax_rate_pct FROM sale_items WHERE sale_id = $id ORDER BY sort_order");

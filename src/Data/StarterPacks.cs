@@ -100,35 +100,17 @@ public static class StarterPacks
                 name: item.Name,
                 unitId: unitId,
                 salePrice: item.SalePrice,
-                stock: countStock ? item.Stock : 0,
+                openingStock: countStock ? item.Stock : 0,
                 purchasePrice: item.PurchasePrice,
                 categoryId: categoryId,
-                emoji: item.Emoji,
-                tracksStock: countStock,
+                iconEmoji: item.Emoji,
+                trackStock: countStock,
                 barcode: string.IsNullOrWhiteSpace(item.Barcode) ? null : item.Barcode);
             seeded++;
         }
         return seeded;
     }
 }
-
-/// <summary>
-/// One stock item of a pack. Names carry "Name|मराठी" verbatim; splitting the string here would
-/// fork the convention instead of reusing it.
-/// </summary>
-public sealed record StarterItem(
-    [property: JsonPropertyName("name")] string Name,
-    [property: JsonPropertyName("emoji")] string Emoji,
-    [property: JsonPropertyName("category")] string Category,
-    [property: JsonPropertyName("salePrice")] double SalePrice,
-    [property: JsonPropertyName("purchasePrice")] double PurchasePrice,
-    [property: JsonPropertyName("stock")] double Stock,
-    [property: JsonPropertyName("unitCode")] string UnitCode,
-    [property: JsonPropertyName("barcode")] string? Barcode);
-
-public sealed record StarterCategory(
-    [property: JsonPropertyName("name")] string Name,
-    [property: JsonPropertyName("emoji")] string Emoji);
 
 /// <summary>
 /// A named, self-contained starter pack — categories plus items that resolve against exactly those

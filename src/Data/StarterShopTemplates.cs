@@ -10,6 +10,10 @@ public sealed record StarterCategory(
     [property: JsonPropertyName("name")] string Name,
     [property: JsonPropertyName("emoji")] string Emoji);
 
+/// <summary>
+/// One stock item of a pack. Names carry "Name|मराठी" verbatim; splitting the string here would
+/// fork the convention instead of reusing it.
+/// </summary>
 public sealed record StarterItem(
     [property: JsonPropertyName("name")] string Name,
     [property: JsonPropertyName("emoji")] string Emoji,

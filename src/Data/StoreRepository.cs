@@ -37,7 +37,7 @@ public sealed class StoreRepository(AppDatabase db)
         using var reader = select.ExecuteReader();
         while (reader.Read())
             rows.Add(new Store(reader.GetInt32(0), reader.GetString(1), reader.GetString(2),
-                Enum.TryParse<StoreKind>(reader.GetString(3), true, out var kind) ? kind : StoreKind.Kaccha,
+                Enum.TryParse<StoreKind>(reader.GetString(3), true, out var kind) ? kind : StoreKind.Kachha,
                 reader.IsDBNull(4) ? null : reader.GetString(4), reader.GetString(5),
                 reader.GetInt32(6) == 1, reader.GetInt32(7) == 1, reader.GetInt32(8)));
         return rows;

@@ -19,7 +19,7 @@ public sealed class ReturnRepository(AppDatabase db)
     {
         var fromCustomer = direction == ReturnDirection.FromCustomer;
         var refName = fromCustomer ? SaleRef : PurchaseRef;
-        var backKind = fromCustomer ? StockMoveKind.SalesReturn : StockMoveKind.PurchaseReturn;
+        var backKind = fromCustomer ? StockMoveKind.SaleReturn : StockMoveKind.PurchaseReturn;
         var sourceKind = fromCustomer ? StockMoveKind.Sale : StockMoveKind.Purchase;
 
         var names = new Dictionary<int, string>();
@@ -125,7 +125,7 @@ public sealed class ReturnRepository(AppDatabase db)
             // sends stock out (negative quantity). Both moves point back to the source document,
             // so Returnable can subtract them next time.
             StockRepository.InsertMove(db, transaction, product, fromCustomer ? line.Qty : -line.Qty,
-                fromCustomer ? StockMoveKind.SalesReturn : StockMoveKind.PurchaseReturn,
+                fromCustomer ? StockMoveKind.SaleReturn : StockMoveKind.PurchaseReturn,
                 fromCustomer ? SaleRef : PurchaseRef, doc.Id, line.Rate, line.Reason, when, line.BatchId, line.GodownId);
             // For goods that are not restocked, an opposite Adjustment cancels the stock effect.
             // For example, returning 3 units gives +3 as SalesReturn and -3 as Adjustment, a net
@@ -175,7 +175,7 @@ VALUES ($sync, $device, $now, $at, NULL, $party, $amount, $mode, $note, $directi
                     command.Parameters.AddWithValue("$amount", amount);
                     command.Parameters.AddWithValue("$mode", EnumText.Name(settlement == ReturnSettlement.Cash ? PaymentMode.Cash : PaymentMode.Bank));
                     command.Parameters.AddWithValue("$note", (fromCustomer ? "Refund on " : "Return credit on ") + doc.No);
-                    command.Parameters.AddWithValue("$direction", EnumText.Name(fromCustomer ? MoneyDirection.Out : MoneyDirection.In));
+                    command.Parameters.AddWithValue("$direction", EnumText.Name(fromCustomer ? MoneyDirection.MoneyOut : MoneyDirection.MoneyIn));
                     command.ExecuteNonQuery();
                 }
                 break;

@@ -55,6 +55,7 @@ public enum StockMoveKind
     SaleReturn = 3,
     PurchaseReturn = 4,
     Adjustment = 5,
+    Transfer = 6,
 }
 
 public enum MoneyDirection

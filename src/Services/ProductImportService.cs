@@ -127,7 +127,7 @@ public sealed class ProductImportService
             // product or by an earlier row of this same file, so the second occurrence is saved
             // without a barcode.
             var barcode = row.Barcode.Length > 0 && taken.Add(row.Barcode) ? row.Barcode : null;
-            repo.Create(row.Name, unitId, row.Price, row.Stock, openingCost: 0, barcode: barcode);
+            repo.Create(row.Name, unitId, row.Price, row.Stock, purchasePrice: 0, barcode: barcode);
             saved++;
         }
         return saved;

@@ -119,7 +119,7 @@ public sealed class ShopCloudBackup
             {
                 ShopCloudTarget.Firebase => await ToFirebaseAsync(path),
                 ShopCloudTarget.Drive    => await ToDriveAsync(path),
-                _                        => (false, "Not set up."),
+                _                        => (ok: false, message: "Not set up."),
             };
 
             // The time is stored only on success, and it is the time the copy was named for, not

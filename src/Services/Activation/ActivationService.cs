@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Windows;
 using IxroVio.Data;
-using IxroVio.Services.ShopSync;
 
 namespace IxroVio.Services.Activation;
 
@@ -198,33 +197,9 @@ public sealed class ActivationService
             var changed = body.Entitlement.Access != Current().Access;
             Remember(body.Entitlement);
             Stamp();
-            if (body.Shop != null)
-            {
-                // Refresh the session the cloud screens ride on, but not the
-                // storeKey — it never changes while a login lasts.
-                _db.SetSetting(SettingsKeys.CloudOwnerId, body.Shop.OwnerId);
-                _db.SetSetting(SettingsKeys.CloudStoreId, body.Shop.StoreId);
-                _db.SetSetting(SettingsKeys.CloudStoreName, body.Shop.StoreName);
-                _db.SetSetting(SettingsKeys.CloudProductMode, body.Shop.ProductMode);
-                _db.SetSetting(SettingsKeys.CloudToken, body.Shop.AccessToken);
-                // Stored as Unix seconds, so sub-second precision in ExpiresAt is dropped.
-                _db.SetLongSetting(SettingsKeys.CloudTokenExpiresAt, body.Shop.ExpiresAt.ToUnixTimeSeconds());
-
-                // Refresh only what came in — a missing value leaves whatever
-                // we already had.
-                if (!string.IsNullOrWhiteSpace(body.Shop.Nip))
-                {
-                    _db.SetSetting(SettingsKeys.CloudNip, body.Shop.Nip);
-                }
-                if (!string.IsNullOrWhiteSpace(body.Shop.Regon))
-                {
-                    _db.SetSetting(SettingsKeys.CloudRegon, body.Shop.Regon);
-                }
-                if (!string.IsNullOrWhiteSpace(body.Shop.KrsNumber))
-                {
-                    _db.SetSetting(SettingsKeys.CloudKrsNumber, body.Shop.KrsNumber);
-                }
-            }
+            // Refresh the session the cloud screens ride on, but not the storeKey — it never
+            // changes while a login lasts.
+            if (body.Shop != null) ShopSessionStore.ApplyRefresh(_db, body.Shop);
             return changed;
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)

@@ -38,6 +38,10 @@ public sealed record Entitlement(
     /// </summary>
     public bool IsTrial => Status == "Trialing";
 
+    /// <summary>The verdict's kind: a blank status is Empty, one this build does not know is Unknown.</summary>
+    public AccessState Access => string.IsNullOrEmpty(Status) ? AccessState.Empty
+        : Enum.TryParse<AccessState>(Status, out var access) ? access : AccessState.Unknown;
+
     /// <summary>
     /// Whether a NEW bill may be started: everything except an expired
     /// or cancelled plan may.
