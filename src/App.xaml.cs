@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using IxroVio.Data;
 using IxroVio.Services;

@@ -28,6 +28,9 @@ public sealed class AppDatabase : IDisposable
         var db = new AppDatabase(connection);
         using (var wal = db.Command("PRAGMA journal_mode = WAL")) wal.ExecuteNonQuery();
         using (var schema = db.Command(Schema)) schema.ExecuteNonQuery();
+        // The file keeps the data shape that wrote it; a newer one keeps its own, for UpgradeCheck to refuse.
+        if (new UpgradeCheck().Check(db) == null)
+            using (var shape = db.Command($"PRAGMA user_version = {State.Latest.Shape}")) shape.ExecuteNonQuery();
         return db;
     }
 
