@@ -6,6 +6,7 @@ using IxroVio.Data;
 using IxroVio.Models;
 using IxroVio.Services.Printing;
 using IxroVio.Services.Scanning;
+using static IxroVio.Views.VisualTree;
 
 namespace IxroVio.Views;
 
@@ -30,7 +31,7 @@ public partial class BillingView : UserControl, IRefreshable
     readonly ScanCatcher _scanner = new();
     bool _ready;
     bool _tilesFolded;
-    PricingMode _pricing = PricingMode.FixedPrices;
+    PricingMode _pricing = PricingMode.Fixed;
     BillLine? _typeTheRateFor;     // the line the shopkeeper just added and must now sell at
     int? _lastSaleId;              // the bill they just made, for Print / WhatsApp
     string? _lastBillSummary;

@@ -9,6 +9,7 @@ using System.Windows.Input;
 using IxroVio.Data;
 using IxroVio.Models;
 using IxroVio.Services.Scanning;
+using static IxroVio.Views.VisualTree;
 
 namespace IxroVio.Views;
 
@@ -34,7 +35,7 @@ public partial class BulkAddWindow {
     public BulkAddWindow() {
         InitializeComponent();
         Grid.ItemsSource = _rows;
-        _all = _products.ListAll(showArchived: false);
+        _all = _products.ListAll(includeArchived: false);
         Fill();
         // Added after the first Fill, so ShowReady runs once, below, instead of once per line
         // added.
@@ -302,7 +303,7 @@ public partial class BulkAddWindow {
         }
 
         // Barcodes already on the shelf, archived items included
-        var taken = _products.ListAll(showArchived: true)
+        var taken = _products.ListAll(includeArchived: true)
             .Select(p => p.Product.Barcode ?? "")
             .Where(b => b.Length > 0)
             .ToHashSet();

@@ -64,7 +64,7 @@ public partial class ProductsView : UserControl, IRefreshable
         var chosenCategory = (CategoryBox.SelectedItem as Category)?.Id;
         // The Id 0 row stands for "no category". SaveProduct turns 0 back into null, so no real
         // category may use Id 0.
-        CategoryBox.ItemsSource = categories.Prepend(new Category(0, "", "— none —")).ToList();
+        CategoryBox.ItemsSource = categories.Prepend(new Category(0, "", "— none —", CategoryKind.Product, "", false, 0)).ToList();
         CategoryBox.SelectedItem = CategoryBox.Items.Cast<Category>()
             .FirstOrDefault(c => c.Id == (chosenCategory ?? 0));
 

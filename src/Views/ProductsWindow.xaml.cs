@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using IxroVio.Database;
 using IxroVio.Models;
 
 namespace IxroVio.Views;

@@ -9,6 +9,7 @@ using IxroVio.Models;
 using IxroVio.Services;
 using IxroVio.Services.Scanning;
 using Microsoft.Win32;
+using static IxroVio.Views.VisualTree;
 
 namespace IxroVio.Views;
 

@@ -1,3 +1,7 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
 using IxroVio.Data;
 using IxroVio.Models;
 using IxroVio.Services;

@@ -284,11 +284,11 @@ public partial class ReturnsView : UserControl, IRefreshable
         Pick: "PICK THE BILL IT CAME OFF",
         Went: "sold",
         ValueLabel: "What is coming back",
-        Headline: "TO GIVE BACK",
+        LinesHeader: "TO GIVE BACK",
         Save: "Save the credit note",
         RestockColumn: "Back in stock",
         Reasons: new[] { "Changed their mind", "Wrong item given", "Did not fit", "Faulty", "Damaged", "Expired" },
-        Scrap: new[] { "Faulty", "Damaged", "Expired" },
+        ScrapReasons: new[] { "Faulty", "Damaged", "Expired" },
         SettleLabel: "HOW DOES THE CUSTOMER GET IT BACK",
         Settlements: new (ReturnSettlement, string, string)[]
         {
@@ -306,11 +306,11 @@ public partial class ReturnsView : UserControl, IRefreshable
         Pick: "PICK THE LOAD IT CAME IN ON",
         Went: "came in",
         ValueLabel: "What is going back",
-        Headline: "TO CLAIM BACK",
+        LinesHeader: "TO CLAIM BACK",
         Save: "Save the debit note",
         RestockColumn: "Comes out of stock",
         Reasons: new[] { "Damaged in transit", "Wrong item sent", "Short expiry", "Not selling", "Rate dispute" },
-        Scrap: new[] { "Damaged in transit", "Short expiry" },
+        ScrapReasons: new[] { "Damaged in transit", "Short expiry" },
         SettleLabel: "HOW DOES THE SUPPLIER SQUARE IT",
         Settlements: new (ReturnSettlement, string, string)[]
         {

@@ -11,7 +11,16 @@ namespace IxroVio.Views
         double _qty;
         double _rate;
         double _taxRatePct;
-        string _batchNo;
+        string _batchNo = "";
+
+        /// <summary>A new line comes in at what was paid last time and at the product's GST.</summary>
+        public StockInLine(Product product, Unit unit)
+        {
+            Product = product;
+            Unit = unit;
+            _rate = product.PurchasePrice;
+            _taxRatePct = product.TaxRatePct;
+        }
 
         public Product Product { get; }
         public Unit Unit { get; }

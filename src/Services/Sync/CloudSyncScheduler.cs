@@ -55,9 +55,10 @@ public sealed class CloudSyncScheduler : IDisposable
     /// <summary>
     /// Runs work while holding the same one-at-a-time lock as sync — the same
     /// rule Nudge and RunAsync's own passes already follow. The database is one
-    /// shared connection, not safe to use from two tasks at once.
+    /// shared connection, not safe to use from two tasks at once. While busy it gives ifBusy,
+    /// or null when none is passed.
     /// </summary>
-    public async Task<T> ExclusiveAsync<T>(Func<CloudClient, Task<T>> what, T ifBusy)
+    public async Task<T> ExclusiveAsync<T>(Func<CloudClient, Task<T>> what, T ifBusy = default!)
     {
         if (_disposed || _running) return ifBusy;
         _running = true;
