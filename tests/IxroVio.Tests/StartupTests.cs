@@ -2,6 +2,7 @@ using IxroVio.Data;
 
 namespace IxroVio.Tests;
 
+[Collection("db")]
 public class StartupTests
 {
     private static long Count(AppDatabase db, string sql) =>

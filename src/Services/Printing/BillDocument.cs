@@ -73,6 +73,7 @@ public sealed record BillDocument(
         // from the stored lines, not from the current product master.
         var slabs = new Dictionary<double, TaxSlab>();
         var exempt = 0.0;
+        var linesTax = 0.0;
 
         using (var cmd = db.Command(
             "SELECT id, sync_id, device_id, invoice_no, party_id, occurred_at, subtotal, " +
@@ -125,6 +126,7 @@ public sealed record BillDocument(
                 // Every line's pre-tax value is added here, taxed or not, before the skip below.
                 // So Taxable is the whole bill's pre-tax value.
                 exempt += taxable;
+                linesTax += tax;
                 // Zero-rate lines and lines with no stored tax add no slab row but still count in
                 // Taxable above.
                 if (rate <= 0 || tax == 0) continue;
@@ -137,6 +139,10 @@ public sealed record BillDocument(
                     (seen?.Tax ?? 0) + tax);
             }
         }
+
+        // The lines are stored before the bill discount, which the bill shares over them before
+        // tax; its own tax says by how much their figures shrink.
+        var share = linesTax > 0 ? sale.TaxAmount / linesTax : 1;
 
         string? customer = null, partyGstin = null;
         if (sale.PartyId is { } partyId)
@@ -170,8 +176,8 @@ public sealed record BillDocument(
             PaymentMode: Words(sale.PaymentMode),
             Footer: footer,
             UpiId: db.GetSetting("upi_id_v1") ?? "",
-            Taxable: exempt,
-            Slabs: slabs.Values.OrderBy(s => s.RatePct).ToList(),
+            Taxable: exempt * share,
+            Slabs: slabs.Values.OrderBy(s => s.RatePct).Select(s => s with { Taxable = s.Taxable * share, Tax = s.Tax * share }).ToList(),
             InterState: Gst.IsInterState(gstin, partyGstin),
             PartyGstin: partyGstin);
     }
