@@ -557,8 +557,8 @@ public sealed class SaleRepository
         }
         // The bill takes its old numbers off before the lines go in, so
         // stock reads the way the bill now does and never the two bills
-        // at once.
-        StockRepository.DeleteMovesFor(_db, tx, "sales", saleId);
+        // at once. Only its sale moves: a return taken against it since stays.
+        StockRepository.DeleteMovesFor(_db, tx, "sales", saleId, StockMoveKind.Sale);
 
         var order = 0;
         foreach (var line in lines)

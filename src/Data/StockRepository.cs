@@ -48,16 +48,19 @@ public static class StockRepository
 
     /// <summary>
     /// Delete the move(s) a document left behind. refTable + refId identify the document, so
-    /// whatever was pulled from stock when it was saved is exactly what gets put back.
+    /// whatever was pulled from stock when it was saved is exactly what gets put back. A kind keeps
+    /// the other moves filed against the document, such as a return taken against a bill.
     /// </summary>
-    public static void DeleteMovesFor(AppDatabase db, SqliteTransaction transaction, string refTable, int refId)
+    public static void DeleteMovesFor(AppDatabase db, SqliteTransaction transaction, string refTable, int refId,
+        StockMoveKind? kind = null)
     {
-        // Removes every move with this reference pair, however many there are. Calling it for a
-        // document with no moves does nothing.
-        using var delete = db.Command("DELETE FROM stock_moves WHERE ref_table = $table AND ref_id = $id");
+        // Removes every move with this reference pair (and kind, when given), however many there
+        // are. Calling it for a document with no moves does nothing.
+        using var delete = db.Command("DELETE FROM stock_moves WHERE ref_table = $table AND ref_id = $id AND ($kind IS NULL OR kind = $kind)");
         delete.Transaction = transaction;
         delete.Parameters.AddWithValue("$table", refTable);
         delete.Parameters.AddWithValue("$id", refId);
+        delete.Parameters.AddWithValue("$kind", kind is { } k ? EnumText.Name(k) : DBNull.Value);
         delete.ExecuteNonQuery();
     }
 }
