@@ -120,7 +120,8 @@ public class BillingTests
 
         var id = parties.Create("Meena", PartyKind.Customer, " 9811122233 ");
 
-        Assert.Equal(("Meena", "9811122233", PartyKind.Customer), (parties.ById(id)!.Name, parties.ById(id)!.Phone, parties.ById(id)!.Kind));
+        var party = parties.ById(id)!;
+        Assert.Equal(("Meena", "9811122233", PartyKind.Customer), (party.Name, party.Phone, party.Kind));
         Assert.Equal(id, Assert.Single(parties.WithBalances()).Party.Id);
         Assert.Equal(id, parties.FindOrCreate("Meena ji", "9811122233"));
         Assert.NotEqual(id, parties.FindOrCreate("Meena", ""));
