@@ -75,7 +75,7 @@ public class SettingsTests
         shop.Db.SetSetting("cloud_base_url_v1", "https://cloud.example");
         var backups = new BackupService(shop.Db);
         var file = Path.Combine(shop.Folder, backups.SuggestedName);
-        var device = DeviceIdentity.Current.DeviceId;
+        var device = shop.Db.GetSetting("device_id_v1");
 
         Assert.Null(backups.LastBackup);
         Assert.Null(backups.Export(file));
