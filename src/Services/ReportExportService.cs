@@ -80,7 +80,7 @@ public sealed class ReportExportService
         var sales = new SaleRepository(_db).Between(from, to);
         // Lookup by id; a bill whose party is missing from this list gets a blank customer instead
         // of failing.
-        var names = new PartyRepository(_db).All().ToDictionary(p => p.Id, p => p.Name);
+        var names = new PartyRepository(_db).All(true).ToDictionary(p => p.Id, p => p.Name);
         var row = 2;
         foreach (var sale in sales)
         {

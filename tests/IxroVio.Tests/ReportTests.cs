@@ -157,10 +157,13 @@ public class ReportTests
     }
 
     [Fact]
-    public void The_period_export_writes_a_sheet_for_each_report()
+    public void The_period_export_writes_a_sheet_for_each_report_naming_customers_since_archived()
     {
-        var (shop, _) = ADay();
+        var (shop, ravi) = ADay();
         using var _shop = shop;
+        var parties = new PartyRepository(shop.Db);
+        parties.ReceivePayment(ravi, 50);
+        Assert.Null(parties.SetArchived(ravi, true));
         var (from, to) = ReportRepository.Day(DateTime.Now);
         var path = Path.Combine(shop.Folder, ReportExportService.SuggestedName(from, to));
 
@@ -170,7 +173,7 @@ public class ReportTests
             book.Worksheets.Select(w => w.Name));
         Assert.Equal(("Billed", 300.0), (book.Worksheet("Summary").Cell(3, 1).GetString(), book.Worksheet("Summary").Cell(3, 2).GetDouble()));
         Assert.Equal(("Ravi", ""), (book.Worksheet("Bills").Cell(2, 3).GetString(), book.Worksheet("Bills").Cell(3, 3).GetString()));
-        Assert.Equal(50, book.Worksheet("Who owes us").Cell(2, 2).GetDouble());
+        Assert.True(book.Worksheet("Who owes us").Cell(2, 1).IsEmpty());
         Assert.NotNull(new ReportExportService(shop.Db).Export(shop.Folder, from, to));
     }
 
