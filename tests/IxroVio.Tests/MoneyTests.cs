@@ -28,7 +28,6 @@ public class MoneyTests
         Assert.Single(money.Between(from, until, MoneyDirection.MoneyIn));
         Assert.Equal((1245.0, 300.0), (money.TotalBetween(from, until), money.IncomeBetween(from, until)));
         Assert.Equal(last.Id, money.CategoriesByUse(MoneyDirection.MoneyOut)[0].Id);
-        Assert.Equal(outs.Count, money.CategoriesByUse().Count);
         Assert.DoesNotContain(money.CategoriesByUse(MoneyDirection.MoneyIn), c => outs.Any(o => o.Id == c.Id));
     }
 

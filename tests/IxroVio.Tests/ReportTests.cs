@@ -101,6 +101,7 @@ public class ReportTests
         var all = tax.Of(from, to);
         Assert.Equal((54.0, 20.0, 34.0), (all.CollectedTax, all.PaidTax, all.Payable));
         Assert.Equal(new TaxSlab(18, 300, 54), Assert.Single(all.Collected));
+        Assert.Equal(("18", "0.25"), (TaxRepository.RateLabel(all.Collected[0].RatePct), TaxRepository.RateLabel(0.25)));
         Assert.Equal([("paid", 400.0), ("collected", 200.0), ("collected", 100.0)],
             all.Entries.Select(e => (e.Direction, e.Taxable)));
         Assert.Equal(["Asha", "Mill"], all.Parties.Values.Order());
@@ -118,7 +119,6 @@ public class ReportTests
         var day = DateTime.Parse(on);
         Assert.Equal((DateTime.Parse(quarter), DateTime.Parse(quarter).AddMonths(3)), TaxRepository.Quarter(day));
         Assert.Equal((DateTime.Parse(lastFrom), DateTime.Parse(lastTo)), TaxRepository.LastMonth(day));
-        Assert.Equal(("5", "0.25"), (TaxRepository.RateLabel(5), TaxRepository.RateLabel(0.25)));
     }
 
     [Fact]

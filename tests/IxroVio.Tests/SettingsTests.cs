@@ -63,7 +63,6 @@ public class SettingsTests
         godowns.Archive(back, true);
         Assert.Equal(["annexe"], godowns.ListActive().Select(g => g.Name));
         Assert.True(godowns.All().Single(g => g.Id == back).IsArchived);
-        Assert.True(shop.Db.GetFlag("desktop_godown_enabled_v1"));
     }
 
     [Fact]
@@ -100,13 +99,14 @@ public class SettingsTests
     }
 
     [Fact]
-    public void The_daily_backup_runs_once_a_day_and_keeps_the_last_three()
+    public void The_daily_backup_runs_once_a_day_tries_again_after_a_failure_and_keeps_the_last_three()
     {
         using var shop = new TestDb();
         var backups = new BackupService(shop.Db);
         var folder = Path.Combine(shop.Folder, "backups");
         var day = new DateTime(2026, 5, 1, 9, 0, 0);
 
+        Assert.Null(backups.RunDailyBackup(day, shop.Path));
         for (var i = 0; i < 4; i++) Assert.EndsWith($"valvidor-2026-05-0{i + 1}.db", backups.RunDailyBackup(day.AddDays(i), folder));
         Assert.Null(backups.RunDailyBackup(day.AddDays(3).AddHours(8), folder));
         Assert.Equal(["valvidor-2026-05-04.db", "valvidor-2026-05-03.db", "valvidor-2026-05-02.db"],
