@@ -7,7 +7,7 @@ namespace IxroVio.Tests;
 
 public class ReportTests
 {
-    /// <summary>Two bills today (one half on credit), a rupee out and in, and an item out of stock.</summary>
+    /// <summary>Two bills today (one partly on credit to Ravi), money out and in, and an item out of stock.</summary>
     private static (TestDb Shop, int Ravi) ADay()
     {
         var shop = new TestDb();
