@@ -35,6 +35,9 @@ public partial class App : System.Windows.Application
 
     public static CloudClient Cloud => _cloud ??= new CloudClient(Db);
 
+    /// <summary>The LAN hub phones pair and sync with, while this device is the shop's host.</summary>
+    public static LanHost? Lan { get; private set; }
+
     /// <summary>
     /// Switch to another shop's database at run time. The session is read from
     /// the new shop, and the old shop's sync is stopped and started fresh on
@@ -120,6 +123,7 @@ public partial class App : System.Windows.Application
         new ActivationService(Db).AdoptOwnerFromLastSignIn();
         CanBill = new ActivationService(Db).Current().CanBill;
         Session = ShopSessionStore.Read(Db);
+        if (DeviceIdentity.Current.IsHost) (Lan = new LanHost(Db)).Start();
 
         MainWindow = new ActivationService(Db).IsSignedIn
             ? FirstScreen()
@@ -133,6 +137,7 @@ public partial class App : System.Windows.Application
 
     protected override void OnExit(ExitEventArgs e)
     {
+        Lan?.Dispose();
         Db.Dispose();
         base.OnExit(e);
     }

@@ -78,6 +78,7 @@ public partial class SettingsView : UserControl, IRefreshable
         GodownManagePanel.Visibility = GodownEnabledBox.IsChecked == true
             ? Visibility.Visible : Visibility.Collapsed;
         LoadGodowns();
+        BatchTrackingBox.IsChecked = App.Db.GetFlag("batch_tracking_v1", false);
 
         QuickPicksBox.IsChecked = App.Db.GetFlag("desktop_quick_picks_enabled_v1", true);
         QuickAddItemBox.IsChecked = App.Db.GetFlag("desktop_quick_add_item_enabled_v1", true);
@@ -848,6 +849,12 @@ public partial class SettingsView : UserControl, IRefreshable
         GodownManagePanel.Visibility = on ? Visibility.Visible : Visibility.Collapsed;
     }
 
+    private void BatchTrackingToggled(object sender, RoutedEventArgs e)
+    {
+        if (!_ready) return;
+        App.Db.SetFlag("batch_tracking_v1", BatchTrackingBox.IsChecked == true);
+    }
+
     private void AddGodown(object sender, RoutedEventArgs e)
     {
         var name = NewGodownBox.Text.Trim();
@@ -1032,6 +1039,25 @@ public partial class SettingsView : UserControl, IRefreshable
     }
 
     private async void SyncCloud(object sender, RoutedEventArgs e) => await RunSync();
+
+    // ── Phones ─────────────────────────────────────────────────────────
+    /// <summary>Opens the LAN hub's 5-minute pairing window and tells what to type on the phone.</summary>
+    private void PairPhone(object sender, RoutedEventArgs e)
+    {
+        if (App.Lan is not { IsRunning: true } hub)
+        {
+            Say(PairSaidBox, PairSaidText, "Phones pair with the shop's main computer, not this one.", ok: false);
+            return;
+        }
+        Say(PairSaidBox, PairSaidText,
+            $"On the phone, on this Wi-Fi, enter {LanHost.LocalAddress() ?? "this computer's address"}:{LanHost.Port} " +
+            $"and the code {hub.OpenPairing()}. The code works for 5 minutes." +
+            (hub.NeedsUrlAcl
+                ? " Windows does not yet let phones reach this computer: once, as administrator, run " +
+                  $"netsh http add urlacl url=http://+:{LanHost.Port}/ user=Everyone and open Valvidor again."
+                : ""),
+            ok: !hub.NeedsUrlAcl);
+    }
 
     /// <summary>
     /// Runs through App.Sync, so this button cannot start a second sync alongside one that is
