@@ -65,8 +65,6 @@ public sealed class AppDatabase : IDisposable
         command.ExecuteNonQuery();
     }
 
-    public void SetLongSetting(string key, long value) => SetSetting(key, value.ToString());
-
     public void DeleteSetting(string key)
     {
         using var command = Command("DELETE FROM app_settings WHERE key = $key");

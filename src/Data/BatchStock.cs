@@ -8,7 +8,7 @@ public sealed record BatchStock(int? BatchId, string BatchNo, DateTime? ExpiryDa
 {
     public bool IsUnbatched => BatchId is null;
 
-    /// <summary>The row title: the batch number, else "No batch no.".</summary>
+    /// <summary>The row title: "Earlier stock" for unbatched stock, else the batch number or "No batch no.".</summary>
     public string Label => IsUnbatched ? "Earlier stock" : BatchNo.Length > 0 ? BatchNo : "No batch no.";
 
     /// <summary>Past its expiry on <paramref name="day" />; an expiry day itself still counts as good.</summary>

@@ -10,7 +10,7 @@ public class BatchTests
         using var shop = new TestDb();
         shop.Db.SetFlag("batch_tracking_v1", true);
         var today = DateTime.Today;
-        var syrup = Books.Item(shop.Db, "Cough syrup", 90, 4, cost: 50);
+        var syrup = Shelf.Item(shop.Db, "Cough syrup", 90, 4, cost: 50);
         Books.Buy(shop.Db, syrup, 10, 55, batch: "B12 ", expiry: today.AddDays(10).AddHours(15));
         Books.Buy(shop.Db, syrup, 6, 50, batch: "A7", expiry: today.AddDays(-2));
         Books.Buy(shop.Db, syrup, 5, 60, batch: "B12", expiry: today.AddDays(10));

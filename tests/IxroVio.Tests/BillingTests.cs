@@ -10,11 +10,11 @@ internal static class Shelf
 {
     /// <summary>A new item in pieces, as the Products screen saves it, read back with its stock.</summary>
     public static ProductWithStock Item(AppDatabase db, string name, double price, double stock = 0,
-        double taxPct = 0, double cost = 0, bool track = true)
+        double taxPct = 0, double cost = 0, bool track = true, string? hsn = null)
     {
         var products = new ProductRepository(db);
         var id = products.Create(name, products.ListUnits().First(u => u.Code == "pcs").Id, price, stock, cost,
-            trackStock: track, taxRatePct: taxPct);
+            trackStock: track, hsn: hsn, taxRatePct: taxPct);
         return products.ListAll().Single(p => p.Product.Id == id);
     }
 

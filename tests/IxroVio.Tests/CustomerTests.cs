@@ -6,14 +6,6 @@ namespace IxroVio.Tests;
 /// <summary>Items and bills made the way the billing and purchase screens make them, for the job tests.</summary>
 internal static class Books
 {
-    public static ProductWithStock Item(AppDatabase db, string name, double price, double stock = 0,
-        double cost = 0, double taxPct = 0, string? hsn = null)
-    {
-        var products = new ProductRepository(db);
-        var id = products.Create(name, products.ListUnits()[0].Id, price, stock, cost, hsn: hsn, taxRatePct: taxPct);
-        return products.ListAll().Single(p => p.Product.Id == id);
-    }
-
     public static int Bill(AppDatabase db, ProductWithStock item, double qty, int? party = null, double paid = 0,
         DateTime? at = null, string? store = null, bool pending = false) =>
         new SaleRepository(db).Create(
@@ -39,7 +31,7 @@ public class CustomerTests
         var parties = new PartyRepository(shop.Db);
         var id = parties.Create("Ravi ", PartyKind.Customer, "98450 11111", "", "", "", 0);
         parties.Update(id, "Ravi Kumar", PartyKind.Both, "98450 11111", "r@k.in", "MG Road", " ", 0);
-        Books.Bill(shop.Db, Books.Item(shop.Db, "Rice", 250, 10), 2, id, paid: 100);
+        Books.Bill(shop.Db, Shelf.Item(shop.Db, "Rice", 250, 10), 2, id, paid: 100);
 
         var ravi = Assert.Single(parties.WithBalances(true));
         Assert.Equal(("Ravi Kumar", PartyKind.Both, "MG Road", null, 400.0),
@@ -75,7 +67,7 @@ public class CustomerTests
         using var shop = new TestDb();
         var parties = new PartyRepository(shop.Db);
         var id = parties.Create("Meena");
-        var rice = Books.Item(shop.Db, "Rice", 100, 20);
+        var rice = Shelf.Item(shop.Db, "Rice", 100, 20);
         var newer = Books.Bill(shop.Db, rice, 4, id, at: DateTime.Now.AddDays(-1));
         var older = Books.Bill(shop.Db, rice, 5, id, at: DateTime.Now.AddDays(-2));
         var cancelled = Books.Bill(shop.Db, rice, 9, id, at: DateTime.Now.AddDays(-3));

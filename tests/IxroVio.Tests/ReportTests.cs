@@ -12,8 +12,8 @@ public class ReportTests
     {
         var shop = new TestDb();
         var ravi = new PartyRepository(shop.Db).Create("Ravi");
-        var rice = Books.Item(shop.Db, "Rice", 100, 5, cost: 60);
-        Books.Item(shop.Db, "Dal", 80);
+        var rice = Shelf.Item(shop.Db, "Rice", 100, 5, cost: 60);
+        Shelf.Item(shop.Db, "Dal", 80);
         Books.Bill(shop.Db, rice, 2, paid: 200);
         Books.Bill(shop.Db, rice, 1, ravi, paid: 50);
         var money = new ExpenseRepository(shop.Db);
@@ -44,7 +44,7 @@ public class ReportTests
     public void Cancelled_bills_and_the_next_midnight_stay_out_of_a_day()
     {
         using var shop = new TestDb();
-        var rice = Books.Item(shop.Db, "Rice", 100);
+        var rice = Shelf.Item(shop.Db, "Rice", 100);
         var (from, to) = ReportRepository.Day(new DateTime(2026, 3, 10, 15, 0, 0));
         Books.Bill(shop.Db, rice, 1, at: from);
         Books.Bill(shop.Db, rice, 2, at: to);
@@ -65,8 +65,8 @@ public class ReportTests
         var parties = new PartyRepository(shop.Db);
         var (customer, supplier, both) = (parties.Create("Ravi", openingBalance: 25), parties.Create("Mill", PartyKind.Supplier),
             parties.Create("Kiran", PartyKind.Both));
-        var rice = Books.Item(shop.Db, "Rice", 100, 10, cost: 60);
-        Books.Item(shop.Db, "Salt", 20, -3, cost: 10);
+        var rice = Shelf.Item(shop.Db, "Rice", 100, 10, cost: 60);
+        Shelf.Item(shop.Db, "Salt", 20, -3, cost: 10);
         Books.Buy(shop.Db, rice, 5, 60, supplier, paid: 100);
         Books.Buy(shop.Db, rice, 1, 60, paid: 0);
         Books.Bill(shop.Db, rice, 2, customer, paid: 50);
@@ -88,11 +88,11 @@ public class ReportTests
         using var shop = new TestDb();
         var parties = new PartyRepository(shop.Db);
         var (asha, mill) = (parties.Create("Asha"), parties.Create("Mill", PartyKind.Supplier));
-        var oil = Books.Item(shop.Db, "Oil", 100, 50, taxPct: 18);
+        var oil = Shelf.Item(shop.Db, "Oil", 100, 50, taxPct: 18);
         var (from, to) = TaxRepository.LastMonth(DateTime.Now);
         Books.Bill(shop.Db, oil, 1, asha, at: from.AddDays(1));
         Books.Bill(shop.Db, oil, 2, at: from.AddDays(2));
-        Books.Bill(shop.Db, Books.Item(shop.Db, "Rice", 40, 5), 1, asha, at: from.AddDays(3));
+        Books.Bill(shop.Db, Shelf.Item(shop.Db, "Rice", 40, 5), 1, asha, at: from.AddDays(3));
         new SaleRepository(shop.Db).Cancel(Books.Bill(shop.Db, oil, 5, at: from.AddDays(4)));
         Books.Buy(shop.Db, oil, 10, 40, mill, taxPct: 5, at: from.AddDays(5));
         Books.Bill(shop.Db, oil, 1, at: to);
@@ -129,8 +129,8 @@ public class ReportTests
         var parties = new PartyRepository(shop.Db);
         var blr = parties.Create("Blr Traders", gstin: "29AABCT1332L1ZT");
         var pune = parties.Create("Pune Mart", gstin: "27AABCP9999M1Z1");
-        var oil = Books.Item(shop.Db, "Oil", 100, 90, taxPct: 18, hsn: "1508");
-        var salt = Books.Item(shop.Db, "Salt", 20, 90, taxPct: 5);
+        var oil = Shelf.Item(shop.Db, "Oil", 100, 90, taxPct: 18, hsn: "1508");
+        var salt = Shelf.Item(shop.Db, "Salt", 20, 90, taxPct: 5);
         var month = new DateTime(2026, 4, 1);
         Books.Bill(shop.Db, oil, 2, blr, at: month.AddDays(1));
         Books.Bill(shop.Db, oil, 1, pune, at: month.AddDays(2));
