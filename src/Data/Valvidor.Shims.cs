@@ -137,6 +137,16 @@ public sealed class ReturnRepository(AppDatabase db)
                     fromCustomer ? "Written off: " + line.Reason : "Already written off: " + line.Reason, when, line.BatchId, line.GodownId);
         }
 
+        // However it is settled, the source document is marked changed, so the sync sends the
+        // return's moves with it to the other tills.
+        using (var command = db.Command($"UPDATE {(fromCustomer ? SaleRef : PurchaseRef)} SET updated_at = $now WHERE id = $id"))
+        {
+            command.Transaction = transaction;
+            command.Parameters.AddWithValue("$now", Clock.Now());
+            command.Parameters.AddWithValue("$id", doc.Id);
+            command.ExecuteNonQuery();
+        }
+
         switch (settlement)
         {
             case ReturnSettlement.OffBalance:

@@ -232,18 +232,19 @@ public sealed class ProductImportService
     {
         var map = new Dictionary<string, int>();
         // Fields are matched in the order of Headers, so "name" claims its column before the
-        // others look, and within a field the first heading that matches any of its words wins,
-        // scanning left to right.
+        // others look, and within a field its words are tried in order of preference, each
+        // scanning the headings left to right, so "sale price" wins over a "Cost price" before it.
         foreach (var (field, words) in fields)
         {
-            for (var i = 0; i < header.Length; i++)
+            foreach (var word in words)
+            for (var i = 0; i < header.Length && !map.ContainsKey(field); i++)
             {
                 var cell = header[i].Trim().ToLowerInvariant();
                 if (cell.Length == 0 || map.ContainsValue(i)) continue;
                 // Contains lets "item" match "Item code" and "rate" match "Sale price inc gst"
                 // only if no earlier column took it; a heading like "Stock item" can be claimed by
                 // name first.
-                if (words.Any(w => cell == w || cell.Contains(w)))
+                if (cell == word || cell.Contains(word))
                 {
                     map[field] = i;
                     break;

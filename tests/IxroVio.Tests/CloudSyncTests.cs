@@ -92,6 +92,32 @@ public class CloudSyncTests
     }
 
     [Fact]
+    public async Task A_return_refunded_in_cash_on_one_till_reaches_the_other_on_its_next_sync()
+    {
+        using var cloud = new Cloud();
+        using var first = new TestDb();
+        using var second = new TestDb();
+        using var one = await Join(first, cloud, Key);
+        await new SaleRepository(first.Db).CreateAsync([Line(first.Db, "Assam tea 250 g")], PaymentMode.Cash, paidAmount: 120);
+        Assert.True((await one.SyncAsync()).Ok);
+        using var two = await Join(second, cloud, Key);
+        Assert.True((await two.SyncAsync()).Ok);
+
+        // The goods come back in a later second than the bill, so the bill's new mark is past the
+        // one the other till already holds.
+        await Task.Delay(1100);
+        var returns = new ReturnRepository(first.Db);
+        var bill = Assert.Single(returns.Returnable(ReturnDirection.FromCustomer));
+        var line = bill.Lines.Single();
+        returns.Save(ReturnDirection.FromCustomer, bill, null,
+            [new ReturnLine(line.ProductId, line.Name, 1, line.Rate, "Returned", true, line.BatchId, line.GodownId)], ReturnSettlement.Cash);
+        Assert.True((await one.SyncAsync()).Ok);
+        Assert.True((await two.SyncAsync()).Ok);
+
+        Assert.Equal(10, Assert.Single(new ProductRepository(second.Db).ListAll()).Stock);
+    }
+
+    [Fact]
     public async Task A_wrong_key_no_connection_and_no_server_each_say_why()
     {
         using var cloud = new Cloud();

@@ -128,6 +128,16 @@ public class ProductTests
     }
 
     [Fact]
+    public void An_import_takes_the_sale_price_column_even_with_a_cost_price_column_before_it()
+    {
+        using var shop = new TestDb();
+        var csv = Path.Combine(shop.Folder, "items.csv");
+        File.WriteAllLines(csv, ["Name,Cost price,Sale price,Stock", "Ghee 1L,520,560,4"]);
+
+        Assert.Equal(("Ghee 1L", 560.0, 4.0), ProductImportService.Read(csv).Rows.Select(r => (r.Name, r.Price, r.Stock)).Single());
+    }
+
+    [Fact]
     public void Several_items_at_once_top_up_the_known_ones_and_add_the_new_ones()
     {
         using var shop = new TestDb();
