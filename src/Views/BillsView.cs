@@ -292,7 +292,7 @@ public partial class BillsView : UserControl, IRefreshable
         // cart.
         if (Window.GetWindow(this) is MainWindow main
             && main.CorrectBill(_chosen.Id) is { } error)
-            Say(error);
+            MessageBox.Show(error, "Correct this bill", MessageBoxButton.OK, MessageBoxImage.Warning);
     }
 
     void CancelBill(object sender, RoutedEventArgs e)

@@ -57,6 +57,7 @@ public partial class ReturnsView : UserControl, IRefreshable
             SettleLabel.Text = w.SettleLabel;
             ValueLabel.Text = w.ValueLabel;
             SaveButton.Content = w.Save;
+            WentColumn.Header = w.Went;
             RestockColumn.Header = w.RestockColumn;
             FooterHint.Text = w.Footer;
 

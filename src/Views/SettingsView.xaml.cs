@@ -611,6 +611,8 @@ public partial class SettingsView : UserControl, IRefreshable
         };
         if (dialog.ShowDialog() != true) return;
 
+        // The dialog has already asked before replacing a file; Export will not write over one.
+        if (File.Exists(dialog.FileName)) File.Delete(dialog.FileName);
         var error = _backup.Export(dialog.FileName, true);
         ShowLastBackup();
         Say(BackupSaidBox, BackupSaidText,
@@ -1028,6 +1030,9 @@ public partial class SettingsView : UserControl, IRefreshable
         ShowCloud();
         Say(CloudSaidBox, CloudSaidText, $"Connected to {shopName ?? "your shop"}. Syncing from now on.", ok: true);
         await RunSync();
+        // Started after the first sync, which it would otherwise hold as busy; the timer was
+        // left off at launch while nothing was connected.
+        App.Sync.Start();
     }
 
     private void DisconnectCloud(object sender, RoutedEventArgs e)

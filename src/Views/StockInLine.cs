@@ -56,7 +56,9 @@ namespace IxroVio.Views
             set { _taxRatePct = value < 0 ? 0 : value > 100 ? 100 : value; Changed(nameof(TaxRatePct)); }
         }
 
-        public DateTime? Expiry { get; set; }   // batch expiry (nullable)
+        DateTime? _expiry;
+        // batch expiry (nullable); an import that sets it redraws the cell
+        public DateTime? Expiry { get => _expiry; set { _expiry = value; Changed(nameof(ExpiryText)); } }
         public string ExpiryText
         {
             get => Expiry == null ? "" : Expiry.Value.ToString("dd/MM/yyyy");
