@@ -31,7 +31,7 @@ public sealed record BillTotals(
     double RoundOff,
     double Total)
 {
-    public static BillTotals Of(IEnumerable<DraftLine> lines, double billDiscount = 0)
+    public static BillTotals Of(IEnumerable<DraftLine> lines, double billDiscount = 0, bool roundToRupee = true)
     {
         var rows = lines as IList<DraftLine> ?? lines.ToList();
         double subtotal = 0, lineDisc = 0, netPool = 0;
@@ -65,7 +65,8 @@ public sealed record BillTotals(
         var slabs = byRate.Values.OrderBy(s => s.RatePct).ToList();
         var exact = total;
         // Rounded to whole rupees with .5 going up, e.g. 1234.50 becomes 1235 with RoundOff +0.50.
-        var rounded = Math.Round(exact, MidpointRounding.AwayFromZero);
+        // Without roundToRupee the total is kept to the paisa.
+        var rounded = roundToRupee ? Math.Round(exact, MidpointRounding.AwayFromZero) : Math.Round(exact, 2);
         return new BillTotals(subtotal, lineDisc, billDiscount, taxable, tax, slabs, rounded - exact, rounded);
     }
 }

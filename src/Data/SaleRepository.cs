@@ -245,7 +245,7 @@ public sealed class SaleRepository
     public int Create(IReadOnlyList<DraftLine> lines, PaymentMode paymentMode,
         int? partyId = null, double billDiscount = 0, double paidAmount = 0,
         string note = "", DateTime? occurredAt = null, string? storeSyncId = null,
-        string? invoiceNo = null, bool numberPending = false)
+        string? invoiceNo = null, bool numberPending = false, bool roundToRupee = true)
     {
         // Checked before any number is taken or any transaction opened, so an empty bill uses up
         // no number.
@@ -255,7 +255,7 @@ public sealed class SaleRepository
         // The local time now is the default. The same moment is used for the bill and its stock
         // moves so they fall on the same day.
         var when = occurredAt ?? DateTime.Now;
-        var totals = BillTotals.Of(lines, billDiscount);
+        var totals = BillTotals.Of(lines, billDiscount, roundToRupee);
         using var tx = _db.BeginTransaction();
         using (var cmd = _db.Command(
             "INSERT INTO sales (sync_id, device_id, updated_at, invoice_no, number_pending, store_sync_id, party_id, occurred_at, subtotal, "
@@ -354,13 +354,14 @@ public sealed class SaleRepository
     public async System.Threading.Tasks.Task<int> CreateAsync(
         IReadOnlyList<DraftLine> lines, PaymentMode paymentMode,
         int? partyId = null, double billDiscount = 0, double paidAmount = 0,
-        string note = "", DateTime? occurredAt = null, string? storeSyncId = null)
+        string note = "", DateTime? occurredAt = null, string? storeSyncId = null,
+        bool roundToRupee = true)
     {
         // The number is taken before the transaction opens, so the network wait never holds the
         // database. A server number whose write then fails is still used up.
         var (invoice, pending) = await NumberAsync();
         return Create(lines, paymentMode, partyId, billDiscount, paidAmount, note,
-            occurredAt, storeSyncId, invoice, pending);
+            occurredAt, storeSyncId, invoice, pending, roundToRupee);
     }
 
     public List<Sale> Recent(int limit = 20)
@@ -507,7 +508,7 @@ public sealed class SaleRepository
     /// </summary>
     public void Edit(int saleId, IReadOnlyList<DraftLine> lines, PaymentMode paymentMode,
         int? partyId = null, double billDiscount = 0, double paidAmount = 0,
-        string note = "")
+        string note = "", bool roundToRupee = true)
     {
         if (lines.Count == 0)
             throw new ArgumentException("A bill needs at least one line.", nameof(lines));
@@ -523,7 +524,7 @@ public sealed class SaleRepository
         // The original sale time is reused for the new stock moves, so a correction stays on the
         // day the bill was made.
         var occurredAt = existing.OccurredAt;
-        var totals = BillTotals.Of(lines, billDiscount);
+        var totals = BillTotals.Of(lines, billDiscount, roundToRupee);
         using var tx = _db.BeginTransaction();
         // Invoice number, status, store and sale time are left out of the update. The bill keeps
         // the number it was given.

@@ -699,20 +699,15 @@ public partial class BillingView : UserControl, IRefreshable
         }
     }
 
-    /// <summary>Rounded to the whole rupee when round-off is on — what the customer actually pays.</summary>
-    double Total
-    {
-        get
-        {
-            // The discount is capped at the subtotal, so the difference is never below zero. Max
-            // is a second guard on the same rule.
-            var raw = Math.Round(Math.Max(0, _lines.Sum(l => l.LineTotal) - BillDiscount), 2);
-            // AwayFromZero sends every half rupee up, so 318.50 becomes 319. The default banker's
-            // rounding would give 318 and disagree with the paper bill.
-            return RoundOffBox.IsChecked ==
-                true ? Math.Round(raw, MidpointRounding.AwayFromZero) : raw;
-        }
-    }
+    /// <summary>
+    /// The bill as the save writes it: the same drafts and bill discount, with GST added on top
+    /// when the tax mode says so, rounded to the whole rupee only when round-off is on.
+    /// </summary>
+    BillTotals Totals => BillTotals.Of(_lines.Select(l => l.ToDraft()).ToList(), BillDiscount,
+                                       RoundOffBox.IsChecked == true);
+
+    /// <summary>What the customer actually pays.</summary>
+    double Total => Totals.Total;
 
     void Recalculate()
     {
@@ -720,7 +715,8 @@ public partial class BillingView : UserControl, IRefreshable
         // is set they must not touch the totals.
         if (!_ready) return; // the fields below do not exist until the form has been built
 
-        var total = Total;
+        var totals = Totals;
+        var total = totals.Total;
         TotalText.Text = $"₹{total:N2}";
 
         var qty = _lines.Sum(l => l.Qty);
@@ -730,15 +726,19 @@ public partial class BillingView : UserControl, IRefreshable
         // The tally. Only the lines that apply are shown, so every number adds up.
         var lineSum = Math.Round(_lines.Sum(l => l.LineTotal), 2);
         var discount = BillDiscount;
-        // Round-off is whatever rounding added to the discounted subtotal. With lines of 319.60
-        // and no discount, the total rounds to 320, so this row shows +₹0.40. With rounding off it
-        // is 0 and the row hides.
-        var roundOff = Math.Round(total - Math.Round(Math.Max(0, lineSum - discount), 2), 2);
+        // Round-off is what rounding added to the bill. With lines of 319.60 and no discount, the
+        // total rounds to 320, so this row shows +₹0.40. With rounding off it is 0 and the row hides.
+        var roundOff = Math.Round(totals.RoundOff, 2);
+        // GST charged on top of the prices, when the tax mode adds it: what the total holds beyond
+        // the discounted subtotal and the round-off.
+        var gstOnTop = Math.Round(total - totals.RoundOff - Math.Max(0, lineSum - discount), 2);
 
         TotLinesPanel.Visibility = _lines.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
         LnSubText.Text = $"₹{lineSum:N2}";
         RowDisc.Visibility = discount > 0.004 ? Visibility.Visible : Visibility.Collapsed;
         LnDiscText.Text = $"−₹{discount:N2}";
+        RowTax.Visibility = gstOnTop > 0.004 ? Visibility.Visible : Visibility.Collapsed;
+        LnTaxText.Text = $"+₹{gstOnTop:N2}";
         RowRnd.Visibility = Math.Abs(roundOff) > 0.004 ? Visibility.Visible : Visibility.Collapsed;
         LnRndText.Text = $"{(roundOff >= 0 ? "+₹" : "−₹")}{Math.Abs(roundOff):N2}";
         DiscountNote.Text = (DiscountKind as ComboBox)?.SelectedIndex == 1 && discount > 0.004
@@ -1125,10 +1125,11 @@ public partial class BillingView : UserControl, IRefreshable
             });
 
         // The saved discount is a rupee amount, so it is loaded as flat, whatever kind it was
-        // first typed as.
+        // first typed as. It holds the lines' discounts too, which stay on the lines.
         DiscountKind.SelectedIndex = 0;
-        BillDiscountBox.Text = sale.DiscountAmount > 0.004
-            ? sale.DiscountAmount.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)
+        var billDiscount = Math.Round(sale.DiscountAmount - draft.Cast<DraftLine>().Sum(d => d.DiscountAmount), 2);
+        BillDiscountBox.Text = billDiscount > 0.004
+            ? billDiscount.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)
             : "";
 
         // Payment as billed.
@@ -1249,7 +1250,9 @@ public partial class BillingView : UserControl, IRefreshable
                 return false;
             }
 
-            partyId = _parties.FindOrCreate(name.Length > 0 ? name : phone, phone, PartyKind.Customer);
+            // The customer chosen on the screen; with none chosen, the same phone finds the same
+            // customer again.
+            partyId = _customer?.Id ?? _parties.FindOrCreate(name.Length > 0 ? name : phone, phone, PartyKind.Customer);
         }
 
         // Taken before the save, because once the writer has run these hold the finished document.
@@ -1264,7 +1267,8 @@ public partial class BillingView : UserControl, IRefreshable
             if (correcting is not null)
             {
                 _sales.Edit(correcting.Id, _lines.Select(l => l.ToDraft()).ToList(),
-                            mode, partyId, BillDiscount, Math.Min(Paid, Total), "");
+                            mode, partyId, BillDiscount, Math.Min(Paid, Total), "",
+                            roundToRupee: RoundOffBox.IsChecked == true);
                 // A correction keeps the same sale id, so Print and WhatsApp still point at the
                 // bill that was rewritten.
                 saleId = correcting.Id;
@@ -1273,7 +1277,8 @@ public partial class BillingView : UserControl, IRefreshable
             {
                 saleId = await _sales.CreateAsync(_lines.Select(l => l.ToDraft()).ToList(),
                                                   mode, partyId, BillDiscount, Math.Min(Paid, Total),
-                                                  "", storeSyncId: new StoreRepository(App.Db).Current()?.SyncId);
+                                                  "", storeSyncId: new StoreRepository(App.Db).Current()?.SyncId,
+                                                  roundToRupee: RoundOffBox.IsChecked == true);
             }
         }
         catch (Exception ex)
@@ -1393,9 +1398,13 @@ public partial class BillingView : UserControl, IRefreshable
         sb.AppendLine("Subtotal".PadRight(20) + $"₹{subtotal:N2}".PadLeft(10));
         if (BillDiscount > 0.004)
             sb.AppendLine("Discount".PadRight(20) + $"-₹{BillDiscount:N2}".PadLeft(10));
-        // The preview works out round-off from the same parts as the tally, so its lines add up to
-        // TOTAL.
-        var roundDiff = Math.Round(Total - Math.Max(0, subtotal - BillDiscount), 2);
+        // The preview shows GST added on top and round-off as the tally does, so its lines add up
+        // to TOTAL.
+        var totals = Totals;
+        var gstOnTop = Math.Round(totals.Total - totals.RoundOff - Math.Max(0, subtotal - BillDiscount), 2);
+        if (gstOnTop > 0.004)
+            sb.AppendLine("GST".PadRight(20) + $"+₹{gstOnTop:N2}".PadLeft(10));
+        var roundDiff = Math.Round(totals.RoundOff, 2);
         if (Math.Abs(roundDiff) > 0.004)
             sb.AppendLine("Round off".PadRight(20) + $"{(roundDiff >= 0 ? "+" : "-")}₹{Math.Abs(roundDiff):N2}".PadLeft(10));
         sb.AppendLine("TOTAL".PadRight(20) + $"₹{Total:N2}".PadLeft(10));

@@ -76,6 +76,23 @@ public class BillingTests
         Assert.Equal((total, roundOff), (bill.Total, Math.Round(bill.RoundOff, 2)));
     }
 
+    [Theory]
+    [InlineData(false, 99.6)]
+    [InlineData(true, 100.0)]
+    public void A_bill_is_rounded_to_the_rupee_only_with_round_off_on_and_owes_nothing_when_its_total_is_paid(
+        bool roundToRupee, double total)
+    {
+        using var shop = new TestDb();
+        var db = shop.Db;
+        var tea = Shelf.Item(db, "Tea 250g", 33.20, stock: 10);
+        var sales = new SaleRepository(db);
+
+        var bill = sales.ById(sales.Create([Shelf.Line(db, tea, 3)], PaymentMode.Cash, paidAmount: total,
+            roundToRupee: roundToRupee))!;
+
+        Assert.Equal((total, 0.0), (bill.Total, bill.Due));
+    }
+
     [Fact]
     public async Task Online_billing_takes_the_servers_number_and_holds_a_bill_it_cannot_number()
     {
