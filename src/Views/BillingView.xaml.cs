@@ -709,6 +709,11 @@ public partial class BillingView : UserControl, IRefreshable
     /// <summary>What the customer actually pays.</summary>
     double Total => Totals.Total;
 
+    /// <summary>GST charged on top of the prices, when the tax mode adds it: what the total holds
+    /// beyond the discounted subtotal and the round-off.</summary>
+    double GstOnTop(BillTotals totals) =>
+        Math.Round(totals.Total - totals.RoundOff - Math.Max(0, _lines.Sum(l => l.LineTotal) - BillDiscount), 2);
+
     void Recalculate()
     {
         // Handlers fire during InitializeComponent, before the constructor finishes. Until _ready
@@ -729,9 +734,7 @@ public partial class BillingView : UserControl, IRefreshable
         // Round-off is what rounding added to the bill. With lines of 319.60 and no discount, the
         // total rounds to 320, so this row shows +₹0.40. With rounding off it is 0 and the row hides.
         var roundOff = Math.Round(totals.RoundOff, 2);
-        // GST charged on top of the prices, when the tax mode adds it: what the total holds beyond
-        // the discounted subtotal and the round-off.
-        var gstOnTop = Math.Round(total - totals.RoundOff - Math.Max(0, lineSum - discount), 2);
+        var gstOnTop = GstOnTop(totals);
 
         TotLinesPanel.Visibility = _lines.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
         LnSubText.Text = $"₹{lineSum:N2}";
@@ -1401,7 +1404,7 @@ public partial class BillingView : UserControl, IRefreshable
         // The preview shows GST added on top and round-off as the tally does, so its lines add up
         // to TOTAL.
         var totals = Totals;
-        var gstOnTop = Math.Round(totals.Total - totals.RoundOff - Math.Max(0, subtotal - BillDiscount), 2);
+        var gstOnTop = GstOnTop(totals);
         if (gstOnTop > 0.004)
             sb.AppendLine("GST".PadRight(20) + $"+₹{gstOnTop:N2}".PadLeft(10));
         var roundDiff = Math.Round(totals.RoundOff, 2);
