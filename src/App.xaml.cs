@@ -40,8 +40,8 @@ public partial class App : System.Windows.Application
 
     /// <summary>
     /// Switch to another shop's database at run time. The session is read from
-    /// the new shop, and the old shop's sync is stopped and started fresh on
-    /// next use.
+    /// the new shop, and the old shop's sync and cloud client are stopped and
+    /// started fresh on next use.
     /// </summary>
     internal static void UseDatabase(AppDatabase db)
     {
@@ -50,6 +50,8 @@ public partial class App : System.Windows.Application
 
         _sync?.Dispose();
         _sync = null;
+        _cloud?.Dispose();
+        _cloud = null;
     }
 
     /// <summary>
@@ -112,9 +114,10 @@ public partial class App : System.Windows.Application
         new PostingService(Db).MigrateLegacyLedger();
 
         // Once today's dated backup file exists, it is also copied off to the
-        // cloud in the background; a failure there only logs.
+        // cloud in the background, on this thread as all other database work is;
+        // a failure there only logs.
         if (new BackupService(Db).RunDailyBackup() != null)
-            Task.Run(async () =>
+            Dispatcher.InvokeAsync(async () =>
             {
                 var (ok, note) = await new ShopCloudBackup(Db).UploadAsync();
                 if (!ok) Log($"Shop cloud backup: {note}");

@@ -469,9 +469,10 @@ public sealed class SaleRepository
         // Inactive products are included so that a bill selling a product later retired can still
         // be read back.
         var byId = products.ListAll(includeArchived: true).ToDictionary(p => p.Product.Id);
+        var units = products.ListUnits().ToDictionary(u => u.Id);
         var lines = new List<DraftLine?>();
         using var cmd = _db.Command(
-            "SELECT product_id, qty, rate, discount_amount, tax_rate_pct FROM sale_items WHERE sale_id = $id ORDER BY sort_order");
+            "SELECT product_id, qty, rate, discount_amount, tax_rate_pct, unit_id FROM sale_items WHERE sale_id = $id ORDER BY sort_order");
         cmd.Parameters.AddWithValue("$id", saleId);
         using var reader = cmd.ExecuteReader();
         while (reader.Read())
@@ -485,12 +486,12 @@ public sealed class SaleRepository
                 lines.Add(null);
                 continue;
             }
-            // Unit is the product's current unit, not the one stored on the line, and the batch is
-            // not restored.
+            // Unit is the one stored on the line, or the product's current unit when the line has
+            // none; the batch is not restored.
             lines.Add(new DraftLine
             {
                 Product = product.Product,
-                Unit = product.Unit,
+                Unit = !reader.IsDBNull(5) && units.TryGetValue(reader.GetInt32(5), out var unit) ? unit : product.Unit,
                 Qty = reader.GetDouble(1),
                 Rate = reader.GetDouble(2),
                 DiscountAmount = reader.GetDouble(3),

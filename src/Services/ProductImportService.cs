@@ -261,9 +261,11 @@ public sealed class ProductImportService
     /// so a missing price is reported rather than silently stored as zero.</summary>
     internal static double? Num(string text)
     {
-        // Keeps only digits, '-' and '.': "₹1,234.50" becomes "1234.50". A stray dot or dash
-        // anywhere in the text is kept too, and if the result does not parse the value is null.
-        var digits = new string(text.Where(c => char.IsDigit(c) || c == '-' || c == '.').ToArray());
+        // Keeps only digits, '-' and '.': "₹1,234.50" becomes "1234.50". A dot right after a
+        // letter closes a word such as "Rs." and is dropped, so "Rs.285" reads as 285. A stray
+        // dot or dash elsewhere is kept too, and if the result does not parse the value is null.
+        var digits = new string(text.Where((c, i) => char.IsDigit(c) || c == '-'
+            || c == '.' && (i == 0 || !char.IsLetter(text[i - 1]))).ToArray());
         return double.TryParse(digits, NumberStyles.Any, CultureInfo.InvariantCulture, out var value)
             ? value : null;
     }

@@ -102,7 +102,8 @@ public sealed class ShopCloudBackup
 
         // A file left behind by an earlier run that stopped part way is removed, so the export
         // never writes over an old copy.
-        if (File.Exists(path)) File.Delete(path);
+        try { if (File.Exists(path)) File.Delete(path); }
+        catch (IOException ex) { return (false, $"Could not make a copy: {ex.Message}"); }
 
         // Written from the open database, so the upload is a complete file
         // even while bills are being made. Copying the live file itself can

@@ -20,7 +20,7 @@ public sealed class StockInImportService
     private static readonly (string Field, string[] Names)[] Headers =
     {
         ("barcode", new[] { "barcode", "bar code", "ean", "upc" }),
-        ("itemno", new[] { "item no", "item number", "item code", "code", "sr no", "s no" }),
+        ("itemno", new[] { "item no", "item number", "item code", "code" }),
         ("name", new[] { "item name", "product name", "particulars", "description", "item", "product", "name" }),
         ("qty", new[] { "quantity", "qty", "how many", "pcs", "count" }),
         ("rate", new[] { "purchase rate", "purchase price", "cost price", "buying price", "cost", "rate", "price" }),

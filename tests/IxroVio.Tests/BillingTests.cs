@@ -155,8 +155,12 @@ public class BillingTests
         var products = new ProductRepository(db);
         var id = sales.Create([Shelf.Line(db, rice, 2)], PaymentMode.Cash, paidAmount: 100);
         products.SetArchived(rice.Product.Id, true);
+        // The item has moved to another unit since; the line keeps the one it was sold in.
+        products.Update(rice.Product.Id, "Rice 1kg", products.ListUnits().First(u => u.Code == "kg").Id, 50, 0, null, "",
+            true, null, null, null, "", "", null, 0, null, null, null);
 
         var line = Assert.Single(sales.DraftLinesOf(id, products))!;
+        Assert.Equal("pcs", line.Unit.Code);
         line.Qty = 4;
         sales.Edit(id, [line, Shelf.Line(db, oil, 1)], PaymentMode.Upi, paidAmount: 300);
 

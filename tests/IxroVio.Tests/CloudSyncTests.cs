@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using IxroVio.Data;
@@ -89,6 +90,9 @@ public class CloudSyncTests
         Assert.Equal("A-0002", sales.PeekNextInvoiceNo());
         // The watermark holds: nothing new comes down a second time.
         Assert.Equal(0, (await two.SyncAsync()).Pulled);
+        // The times travel as ISO text whatever the machine's calendar.
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        Assert.Equal("1970-01-01T00:00:00.000Z", SyncSerializer.Iso(0));
     }
 
     [Fact]
@@ -129,6 +133,7 @@ public class CloudSyncTests
         client.Connect(cloud.Address, "stolen");
         Assert.Equal("No shop has this key.", (await client.SyncAsync()).Error);
         Assert.Equal("Could not reach the cloud server.", (await client.ProbeAsync(FreeAddress(), Key)).Problem);
+        Assert.Equal("Could not reach the cloud server.", (await client.ProbeAsync("bad host", Key)).Problem);
     }
 
     [Fact]

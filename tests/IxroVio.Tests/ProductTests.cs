@@ -128,11 +128,11 @@ public class ProductTests
     }
 
     [Fact]
-    public void An_import_takes_the_sale_price_column_even_with_a_cost_price_column_before_it()
+    public void An_import_takes_each_fields_preferred_column_and_reads_a_price_written_after_rs()
     {
         using var shop = new TestDb();
         var csv = Path.Combine(shop.Folder, "items.csv");
-        File.WriteAllLines(csv, ["Name,Cost price,Sale price,Stock", "Ghee 1L,520,560,4"]);
+        File.WriteAllLines(csv, ["Product code,Product name,Cost price,Sale price,Stock", "P-7,Ghee 1L,520,Rs.560,4"]);
 
         Assert.Equal(("Ghee 1L", 560.0, 4.0), ProductImportService.Read(csv).Rows.Select(r => (r.Name, r.Price, r.Stock)).Single());
     }

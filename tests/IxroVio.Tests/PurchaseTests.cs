@@ -100,6 +100,8 @@ public class PurchaseTests
             ",kaju,,1,", ",Extrazo,,1,", ",Anything,555,1,", ",Nowhere,,1,", ",Kaju,,0,"]);
         var noQty = Path.Combine(shop.Folder, "names.csv");
         File.WriteAllLines(noQty, ["Item name,Cost", "Kaju,10"]);
+        var numbered = Path.Combine(shop.Folder, "numbered.csv");
+        File.WriteAllLines(numbered, ["Sr no,Item name,Qty", "1,Kaju 250g,2"]);
 
         var rows = StockInImportService.Read(file, products.ListAll()).Rows;
 
@@ -107,5 +109,7 @@ public class PurchaseTests
         Assert.Equal([true, true, true, false, true, false, false], rows.Select(r => r.Usable));
         Assert.Equal(new DateTime(2027, 3, 1), rows[0].Expiry);
         Assert.NotNull(StockInImportService.Read(noQty, products.ListAll()).Failure);
+        // A serial number counts the file's lines; it is not an item number.
+        Assert.Equal(3, Assert.Single(StockInImportService.Read(numbered, products.ListAll()).Rows).Product?.Product.Id);
     }
 }

@@ -201,7 +201,7 @@ public static class ThermalPrinter
 
     /// <summary>Money and quantities use the invariant culture so the
     /// slip reads the same on every machine.</summary>
-    private static string Pct(double v) => System.Math.Abs(v - System.Math.Round(v)) < 1e-9 ? v.ToString("0") : v.ToString("0.##");
+    private static string Pct(double v) => System.Math.Abs(v - System.Math.Round(v)) < 1e-9 ? v.ToString("0", CultureInfo.InvariantCulture) : v.ToString("0.##", CultureInfo.InvariantCulture);
     /// <summary>
     /// N2 in the invariant culture always gives a comma for thousands and a point for decimals:
     /// 1234.5 prints as "Rs 1,234.50".

@@ -93,7 +93,8 @@ public sealed class CloudClient : IDisposable
                 ? (true, body?["name"]?.GetValue<string>(), null)
                 : (false, null, Complaint(body, response.StatusCode, "The server answered"));
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException
+                                       or UriFormatException or InvalidOperationException)
         {
             return (false, null, "Could not reach the cloud server.");
         }
@@ -208,7 +209,9 @@ public sealed class CloudClient : IDisposable
         }
 
         var sinceRaw = Blank(_db.GetSetting("last_pulled_at_v1"));
-        var since = SyncSerializer.FromIso(sinceRaw);
+        // Rows go up from this computer's own clock: a row changed while the request is out, or
+        // stamped by a clock behind the server's, still falls after the mark the next sync reads.
+        var pushedSince = SyncSerializer.FromIso(Blank(_db.GetSetting("last_pushed_at_v1")) ?? "");
 
         // A bill still on HOLD gets its number before it is written into the batch
         // below, so the cloud receives a named row rather than an empty one.
@@ -216,7 +219,9 @@ public sealed class CloudClient : IDisposable
                 count => TakeInvoiceNumbersAsync(count, cancellationToken))
             .NumberTheHeldBillsAsync();
 
-        var payload = new SyncSerializer(_db).Collect(since);
+        // A second back from the collect, so a row changed later in that same second goes next time.
+        var collectedAt = DateTime.UtcNow.AddSeconds(-1);
+        var payload = new SyncSerializer(_db).Collect(pushedSince);
         var pushed = CountRows(payload);
         payload["since"] = sinceRaw; // the cloud answers from this point onward
 
@@ -251,7 +256,7 @@ public sealed class CloudClient : IDisposable
             {
                 _db.SetSetting("last_pulled_at_v1", watermark);
             }
-            _db.SetSetting("last_pushed_at_v1", DateTime.UtcNow.ToString("O"));
+            _db.SetSetting("last_pushed_at_v1", collectedAt.ToString("O"));
 
             return CloudOutcome.Success(pushed, pulled);
         }

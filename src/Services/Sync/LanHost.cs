@@ -60,14 +60,17 @@ public sealed class LanHost : IDisposable
         }
         catch (HttpListenerException)
         {
+            _listener.Close();
             _listener = new HttpListener();
             _listener.Prefixes.Add($"http://localhost:{Port}/");
             _listener.Start();
             NeedsUrlAcl = true;
         }
 
+        // Listened to on the thread that starts the hub, the one the rest of the program uses the
+        // database on, so a request's database work never runs beside the program's own.
         _cancellation = new CancellationTokenSource();
-        _ = Task.Run(() => ListenAsync(_cancellation.Token));
+        _ = ListenAsync(_cancellation.Token);
     }
 
     /// <summary>
@@ -134,8 +137,9 @@ public sealed class LanHost : IDisposable
             }
 
             // Each request is independent — a slow sync on one device should
-            // not stop a pairing request from another from being answered.
-            _ = Task.Run(() => HandleAsync(context), token);
+            // not stop a pairing request from another from being answered. Handled on the thread
+            // that started the hub, requests take turns at their awaits, never inside database work.
+            _ = HandleAsync(context);
         }
     }
 

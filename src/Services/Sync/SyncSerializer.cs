@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json.Nodes;
 using IxroVio.Data;
 using Microsoft.Data.Sqlite;
@@ -240,7 +241,7 @@ public sealed class SyncSerializer(AppDatabase db)
     /// "1970-01-01T00:00:00.000Z".
     /// </summary>
     public static string Iso(long unixSeconds) =>
-        DateTimeOffset.FromUnixTimeSeconds(unixSeconds).UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+        DateTimeOffset.FromUnixTimeSeconds(unixSeconds).UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
 
     /// <summary>
     /// Text that does not parse gives null, not an exception. Any fraction of a second is dropped.
