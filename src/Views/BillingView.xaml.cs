@@ -142,7 +142,8 @@ public partial class BillingView : UserControl, IRefreshable
         _receivables = _parties.WithBalances().ToDictionary(p => p.Party.Id, p => p.Balance);
 
         // Preview the number the next bill gets, without taking it.
-        if (BillNoBadge is not null) BillNoBadge.Text = "#" + _sales.NextNumberLabel();
+        // A bill being corrected keeps its own number.
+        if (BillNoBadge is not null) BillNoBadge.Text = "#" + (_correcting?.DisplayNo ?? _sales.NextNumberLabel());
 
         ShowStore();
 
@@ -976,8 +977,8 @@ public partial class BillingView : UserControl, IRefreshable
     {
         if (!_ready) return;
         // Switching to credit sets Paid to 0 unless an amount was typed, so the whole bill shows
-        // as due.
-        if (IsCredit && !_paidEditedByHand) PaidBox.Text = "0";
+        // as due. Writing the 0 is not typing, so Paid still follows the total on a paid mode.
+        if (IsCredit && !_paidEditedByHand) { PaidBox.Text = "0"; _paidEditedByHand = false; }
         else if (!IsCredit && !_paidEditedByHand) Recalculate();
         ShowDue();
         DrawTender();

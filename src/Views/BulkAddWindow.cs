@@ -168,7 +168,9 @@ public partial class BulkAddWindow {
             return;
         }
 
-        // A blank line is reused, so a picked item does not leave an empty row behind it
+        // A blank line is reused, so a picked item does not leave an empty row behind it. A cell
+        // still being typed in is committed first, so it is not blank and not written over.
+        RefreshGridSafely();
         var line = _rows.FirstOrDefault(r => r.Blank) ?? new BulkRow();
         if (!_rows.Contains(line)) {
             _rows.Add(line);
@@ -219,7 +221,9 @@ public partial class BulkAddWindow {
         }
 
         // Unknown: it is named here, in the line being typed. The barcode goes on a blank line, or on a
-        // new one, and the name cell takes the keyboard so the name goes in next
+        // new one, and the name cell takes the keyboard so the name goes in next. A cell still
+        // being typed in is committed first, as in PickExisting.
+        RefreshGridSafely();
         var line = _rows.FirstOrDefault(r => r.Blank) ?? new BulkRow();
         if (!_rows.Contains(line)) {
             _rows.Add(line);

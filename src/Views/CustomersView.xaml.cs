@@ -95,10 +95,9 @@ public partial class CustomersView : UserControl, IRefreshable
         BalanceText.Text = _chosen.Balance > 0.005 ? $"₹{_chosen.Balance:N2}" : "Settled";
         BalanceText.Visibility = Visibility.Visible;
         SaveButton.Content = "Save changes";
-        // Archiving is allowed for anyone once a person is open, even when Refresh disabled it for
-        // lack of permission.
+        // Archiving stays with those allowed to manage people, as Refresh left it.
         ArchiveButton.Content = p.IsArchived ? "Bring back" : "Archive";
-        ArchiveButton.IsEnabled = true;
+        ArchiveButton.IsEnabled = App.Can("party.manage");
 
         NameBox.Text = p.Name;
         PhoneBox.Text = p.Phone;
@@ -184,6 +183,7 @@ public partial class CustomersView : UserControl, IRefreshable
 
     void ToggleArchived(object sender, RoutedEventArgs e)
     {
+        if (!App.Can("party.manage")) return;
         Hide();
         if (_chosen == null) return;
         var bringingBack = _chosen.Party.IsArchived;
@@ -225,9 +225,9 @@ public partial class CustomersView : UserControl, IRefreshable
 
     static double? Money(string text)
     {
-        // Everything except digits and dots is dropped, so "₹1,250.50" reads as 1250.5; a minus
-        // sign is dropped too, so "-5" becomes 5.
-        var digits = new string(text.Where(c => char.IsDigit(c) || c == '.').ToArray());
+        // Everything except digits, dots and a minus sign is dropped, so "₹1,250.50" reads as
+        // 1250.5 and an opening balance of "-500" stays -500; a payment of "-5" is refused.
+        var digits = new string(text.Where(c => char.IsDigit(c) || c == '.' || c == '-').ToArray());
         return double.TryParse(digits, NumberStyles.Any, CultureInfo.InvariantCulture, out var v) ? v : null;
     }
 

@@ -47,6 +47,8 @@ public partial class ProductsView : UserControl, IRefreshable
         // Archived items are always loaded. Whether they show is decided in Draw by the Show
         // archived box, so ticking it needs no reload.
         _all = _products.ListAll(includeArchived: true);
+        // The chosen item is read again too, so a second count correction starts from the new stock.
+        if (_chosen is not null) _chosen = _all.FirstOrDefault(h => h.Product.Id == _chosen.Product.Id);
         ApplyFieldSwitches();
 
         // Cost is a money field — only those allowed to see it get the box, and
@@ -283,6 +285,7 @@ public partial class ProductsView : UserControl, IRefreshable
         }
 
         Draw();
+        ShowGodowns(product);
         Say($"{Num(window.Qty)} moved to {window.ToName}.");
     }
 
@@ -370,6 +373,10 @@ public partial class ProductsView : UserControl, IRefreshable
         TrackBox.IsChecked = true;
         MfgPicker.SelectedDate = null;
         ExpiryPicker.SelectedDate = null;
+        // The panels about the earlier item go with it, so Move stock cannot act on that item.
+        BatchPanel.Visibility = Visibility.Collapsed;
+        GodownPanel.Visibility = Visibility.Collapsed;
+        _placedProduct = null;
         ShowTaxField();
         var defaultRate = App.Db.GetSetting("tax_default_rate_pct_v1");
         // A missing or unreadable default rate falls back to 0%.

@@ -45,7 +45,7 @@ public partial class PurchasesView : UserControl, IRefreshable
         ExpiryColumn.Visibility = batches ? Visibility.Visible : Visibility.Collapsed;
         TaxColumn.Visibility = App.Db.GetFlag("tax_on_v1") ? Visibility.Visible : Visibility.Collapsed;
 
-        BillDateBox.Text = DateTime.Now.ToString("dd/MM/yyyy");
+        BillDateBox.Text = DateTime.Now.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
 
         // Add/Remove on the list raise this, but raising Qty on a line already there does not,
         // which is why Add and the grid's edit handler also call Recalculate themselves.
@@ -818,12 +818,14 @@ public partial class PurchasesView : UserControl, IRefreshable
                 "Bring a load in", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK)
             return;
 
+        int placed = 0;
         foreach (var row in result.Rows.Where(r => r.Usable))
         {
             // A row with no match creates its product now. If no unit is set up, the product
-            // cannot be made and the row is skipped.
+            // cannot be made and the row is skipped, and not counted as put on the load.
             var product = row.IsMatch ? row.Product : CreateFromImportRow(row);
             if (product == null) continue;
+            placed++;
 
             var line = _lines.FirstOrDefault(l => l.Product.Id == product.Product.Id);
             if (line == null)
@@ -845,7 +847,7 @@ public partial class PurchasesView : UserControl, IRefreshable
         }
 
         SetStep(2);
-        Say($"{result.Good} {(result.Good == 1 ? "line is" : "lines are")} on the load. "
+        Say($"{placed} {(placed == 1 ? "line is" : "lines are")} on the load. "
             + "Check them, then take it into stock.");
     }
 
@@ -1068,8 +1070,9 @@ public partial class PurchasesView : UserControl, IRefreshable
     {
         string s = text.Trim();
         if (s.Length == 0) return null;
-        // Day-first formats are tried along with ISO, so 05/03/2024 reads as 5 March.
-        string[] formats = { "dd/MM/yyyy", "d/M/yyyy", "yyyy-MM-dd" };
+        // Day-first formats are tried along with ISO, so 05/03/2024 reads as 5 March, and so do
+        // 05-03-2024 and 05.03.2024.
+        string[] formats = { "dd/MM/yyyy", "d/M/yyyy", "d-M-yyyy", "d.M.yyyy", "yyyy-MM-dd" };
         return DateTime.TryParseExact(s, formats, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)
             ? d : null;
     }
@@ -1158,7 +1161,7 @@ public partial class PurchasesView : UserControl, IRefreshable
         CloseSupplierAddCore();
         DrawSupplier();
         BillNo.Clear();
-        BillDateBox.Text = DateTime.Now.ToString("dd/MM/yyyy");
+        BillDateBox.Text = DateTime.Now.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
         ReferenceBox.Clear();
         PaidBox.Text = "0";
         PayCash.IsChecked = true;

@@ -441,10 +441,9 @@ public partial class ReportsView : UserControl, IRefreshable
     private void FilingMonthChanged(object sender, SelectionChangedEventArgs e)
     {
         if (FilingMonth.SelectedIndex < 0) return;
-        // Index i is the month i + 1 back, the same mapping FillFilingMonths used when it built
-        // the list. In March, index 0 is 1 February and index 11 is 1 March of the year before.
-        _filingMonth = FirstOfMonth(
-            DateTime.Now.AddMonths(-(FilingMonth.SelectedIndex + 1)));
+        // The month is read back from the label picked, so it is the one shown even when the
+        // view has stayed open into a new month.
+        _filingMonth = DateTime.ParseExact((string)FilingMonth.SelectedItem, "MMMM yyyy", null);
 
         // Whatever was checked was checked against a different month.
         // Showing it now would put one month's answers next to another's

@@ -58,6 +58,7 @@ public sealed class BillLine : INotifyPropertyChanged
         set
         {
             _rate = value < 0 ? 0 : value;
+            DiscountAmount = _discount;               // re-clamp against the new total
             Changed(nameof(Rate));
             Changed(nameof(LineTotal));
             Changed(nameof(LineTotalText));
