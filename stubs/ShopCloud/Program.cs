@@ -131,7 +131,7 @@ public sealed class CloudServer : IDisposable
         }
         // A second back from now: rows that reach here later in this same second, and rows the
         // desktop changes in it, still come after the mark.
-        answer["highWaterMark"] = DateTimeOffset.FromUnixTimeSeconds(now - 1).UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+        answer["highWaterMark"] = DateTimeOffset.FromUnixTimeSeconds(now - 1).UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture);
         answer["billing"] = new JsonObject
         {
             ["mode"] = shop.NumberPrefix == null ? "offline" : "online",
