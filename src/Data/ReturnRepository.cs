@@ -32,16 +32,16 @@ public sealed class ReturnRepository(AppDatabase db)
         using (var reader = command.ExecuteReader())
             while (reader.Read()) people[reader.GetInt32(0)] = reader.GetString(1);
 
-        var issued = new Dictionary<string, double>();
+        var returned = new Dictionary<string, double>();
         using (var command = db.Command("SELECT ref_id, product_id, SUM(ABS(qty_base)) FROM stock_moves WHERE kind = $kind AND ref_table = $table AND ref_id IS NOT NULL GROUP BY ref_id, product_id"))
         {
             command.Parameters.AddWithValue("$kind", EnumText.Name(backKind));
             command.Parameters.AddWithValue("$table", refName);
             using var reader = command.ExecuteReader();
-            while (reader.Read()) issued[$"{reader.GetInt32(0)}:{reader.GetInt32(1)}"] = reader.GetDouble(2);
+            while (reader.Read()) returned[$"{reader.GetInt32(0)}:{reader.GetInt32(1)}"] = reader.GetDouble(2);
         }
 
-        var source = new Dictionary<string, (int? Batch, int? Store)>();
+        var source = new Dictionary<string, (int? Batch, int? Godown)>();
         using (var command = db.Command("SELECT ref_id, product_id, batch_id, godown_id FROM stock_moves WHERE ref_table = $table AND ref_id IS NOT NULL AND kind = $kind"))
         {
             command.Parameters.AddWithValue("$table", refName);
@@ -93,8 +93,8 @@ public sealed class ReturnRepository(AppDatabase db)
                     product,
                     product.HasValue && names.TryGetValue(product.Value, out var label) ? label : shown.Length == 0 ? "Item" : shown,
                     reader.GetDouble(3), reader.GetDouble(4),
-                    issued.GetValueOrDefault(key), reader.IsDBNull(5) ? 0 : reader.GetDouble(5),
-                    origin.Batch, origin.Store));
+                    returned.GetValueOrDefault(key), reader.IsDBNull(5) ? 0 : reader.GetDouble(5),
+                    origin.Batch, origin.Godown));
             }
 
         return shells.Select(shell => new ReturnableDoc(
