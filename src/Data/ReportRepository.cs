@@ -129,7 +129,7 @@ public sealed class ReportRepository
         // What people owe us and we owe them. Confirmed documents only: a
         // draft is a thought, the books show what actually happened.
         var net = new Dictionary<int, double>();
-        double wastage = 0;       // owed on purchases recorded against no party
+        double owedWithoutParty = 0;       // owed on purchases recorded against no party
 
         // Sales raise what a party owes; purchases below lower it, so one party that is both
         // customer and supplier nets to a single figure.
@@ -151,7 +151,7 @@ public sealed class ReportRepository
                 var owed = r.IsDBNull(1) ? 0.0 : r.GetDouble(1);
                 // Purchases with no party cannot be netted against anyone, so their unpaid amount
                 // goes straight into what the shop owes.
-                if (r.IsDBNull(0)) wastage += owed;
+                if (r.IsDBNull(0)) owedWithoutParty += owed;
                 else net[r.GetInt32(0)] = net.GetValueOrDefault(r.GetInt32(0)) - owed;
             }
         }
@@ -160,7 +160,7 @@ public sealed class ReportRepository
         foreach (var party in new PartyRepository(_db).All(true))
             if (party.OpeningBalance != 0) net[party.Id] = net.GetValueOrDefault(party.Id) + party.OpeningBalance;
 
-        double owedToYou = 0, youOwe = wastage;
+        double owedToYou = 0, youOwe = owedWithoutParty;
         foreach (var v in net.Values)
             if (v > 0) owedToYou += v; else youOwe += -v;
 
