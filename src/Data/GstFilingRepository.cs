@@ -81,11 +81,11 @@ public sealed class GstFilingRepository(AppDatabase db)
             }
         }
 
-        var moneyIn = MoneyIn(from, to);
+        var money = MoneyEntries(from, to);
 
         // With nothing in the period, the party and line queries are skipped and all four lists
         // come back empty.
-        if (ids.Count == 0 && pIds.Count == 0 && moneyIn.Count == 0)
+        if (ids.Count == 0 && pIds.Count == 0 && money.Count == 0)
             return new GstFiling(shop.Name, shopState, GstStates.Code(shopState) ?? string.Empty, from, to,
                                  [], [], [], []);
 
@@ -132,11 +132,11 @@ public sealed class GstFilingRepository(AppDatabase db)
 
         // The HSN summary is built from sales only. Purchases do not feed it.
         return new GstFiling(shop.Name, shopState, GstStates.Code(shopState) ?? string.Empty, from, to,
-                             invoices, Hsn(invoices), purchases, moneyIn);
+                             invoices, Hsn(invoices), purchases, money);
     }
 
     /// <summary>Money entries in the period, oldest first.</summary>
-    private List<GstMoneyEntry> MoneyIn(DateTime from, DateTime to)
+    private List<GstMoneyEntry> MoneyEntries(DateTime from, DateTime to)
     {
         var sql =
             "SELECT e.id, e.occurred_at, e.amount, e.direction, e.payment_mode, e.note, " +
