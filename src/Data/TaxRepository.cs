@@ -83,15 +83,15 @@ public sealed class TaxRepository
             using SqliteDataReader reader = readDocuments.ExecuteReader();
             while (reader.Read())
             {
-                string number0 = reader.IsDBNull(0) ? string.Empty : reader.GetString(0);
+                string docNo = reader.IsDBNull(0) ? string.Empty : reader.GetString(0);
                 // A document with no number gets a placeholder so the list never shows an empty
                 // cell.
-                if (number0.Length == 0) number0 = outgoing ? "Bill" : "Purchase";
+                if (docNo.Length == 0) docNo = outgoing ? "Bill" : "Purchase";
                 double grandTotal = reader.GetDouble(3);
                 double roundOff = reader.GetDouble(4);
                 double tax = reader.GetDouble(5);
                 lines.Add(new TaxEntry(
-                    Id: reader.GetInt32(6), Number: number0,
+                    Id: reader.GetInt32(6), Number: docNo,
                     Date: Clock.ToLocal(reader.GetInt64(1)),
                     Party: reader.IsDBNull(2) ? null : reader.GetString(2),
                     PartyId: reader.IsDBNull(7) ? null : reader.GetInt32(7),
@@ -112,13 +112,13 @@ public sealed class TaxRepository
             tallyByRate.Parameters.AddWithValue("$from", Clock.From(from));
             tallyByRate.Parameters.AddWithValue("$to", Clock.From(to));
             tallyByRate.Parameters.AddWithValue("$dead", EnumText.Name(DocStatus.Cancelled));
-            if (partyId is { } party2) tallyByRate.Parameters.AddWithValue("$party", party2);
-            using var reader2 = tallyByRate.ExecuteReader();
-            while (reader2.Read())
+            if (partyId is { } party) tallyByRate.Parameters.AddWithValue("$party", party);
+            using var reader = tallyByRate.ExecuteReader();
+            while (reader.Read())
             {
-                double ratePct = reader2.GetDouble(0);
+                double ratePct = reader.GetDouble(0);
                 // Grouping by rate in SQL yields one row per rate, so each key is written once.
-                slabs[ratePct] = new TaxSlab(ratePct, reader2.GetDouble(1), reader2.GetDouble(2));
+                slabs[ratePct] = new TaxSlab(ratePct, reader.GetDouble(1), reader.GetDouble(2));
             }
         }
 
