@@ -146,8 +146,8 @@ public sealed class ProductRepository
             c.Parameters.AddWithValue("$sku", string.IsNullOrWhiteSpace(sku) ? DBNull.Value : sku.Trim());
             c.Parameters.AddWithValue("$tax", taxRatePct);
             c.Parameters.AddWithValue("$low", (object?)lowStockAlert ?? DBNull.Value);
-            c.Parameters.AddWithValue("$expiry", expiryDate is { } xd ? Clock.From(xd) : (object)DBNull.Value);
-            c.Parameters.AddWithValue("$mfg", mfgDate is { } md ? Clock.From(md) : (object)DBNull.Value);
+            c.Parameters.AddWithValue("$expiry", expiryDate is { } xd ? Clock.From(xd) : DBNull.Value);
+            c.Parameters.AddWithValue("$mfg", mfgDate is { } md ? Clock.From(md) : DBNull.Value);
             c.ExecuteNonQuery();
         }
         // Reads the rowid on the same connection and transaction as the insert above, so this must
@@ -212,8 +212,8 @@ public sealed class ProductRepository
         c.Parameters.AddWithValue("$sku", string.IsNullOrWhiteSpace(sku) ? DBNull.Value : sku.Trim());
         c.Parameters.AddWithValue("$tax", taxRatePct);
         c.Parameters.AddWithValue("$low", (object?)lowStockAlert ?? DBNull.Value);
-        c.Parameters.AddWithValue("$expiry", expiryDate is { } xd ? Clock.From(xd) : (object)DBNull.Value);
-        c.Parameters.AddWithValue("$mfg", mfgDate is { } md ? Clock.From(md) : (object)DBNull.Value);
+        c.Parameters.AddWithValue("$expiry", expiryDate is { } xd ? Clock.From(xd) : DBNull.Value);
+        c.Parameters.AddWithValue("$mfg", mfgDate is { } md ? Clock.From(md) : DBNull.Value);
         c.Parameters.AddWithValue("$now", Clock.Now());
         c.Parameters.AddWithValue("$id", id);
         c.ExecuteNonQuery();
@@ -225,7 +225,7 @@ public sealed class ProductRepository
     public void SetExpiry(int id, DateTime? expiryDate)
     {
         using var c = _db.Command("UPDATE products SET expiry_date = $expiry, updated_at = $now WHERE id = $id");
-        c.Parameters.AddWithValue("$expiry", expiryDate is { } d ? Clock.From(d) : (object)DBNull.Value);
+        c.Parameters.AddWithValue("$expiry", expiryDate is { } d ? Clock.From(d) : DBNull.Value);
         c.Parameters.AddWithValue("$now", Clock.Now());
         c.Parameters.AddWithValue("$id", id);
         c.ExecuteNonQuery();
