@@ -30,7 +30,7 @@ public sealed class AppDatabase : IDisposable
         using (var schema = db.Command(Schema)) schema.ExecuteNonQuery();
         // The file keeps the data shape that wrote it; a newer one keeps its own, for UpgradeCheck to refuse.
         if (new UpgradeCheck().Check(db) == null)
-            using (var shape = db.Command($"PRAGMA user_version = {State.Latest.Shape}")) shape.ExecuteNonQuery();
+            using (var shape = db.Command($"PRAGMA user_version = {Build.Latest.Shape}")) shape.ExecuteNonQuery();
         return db;
     }
 

@@ -11,16 +11,16 @@ public sealed class UpgradeCheck
     {
         using var command = db.Command("PRAGMA user_version");
         var shape = Convert.ToInt32(command.ExecuteScalar());
-        return shape > State.Latest.Shape ? $"a newer version (data shape {shape})" : null;
+        return shape > Build.Latest.Shape ? $"a newer version (data shape {shape})" : null;
     }
 }
 
 /// <summary>A build as the shop's file sees it: the data shape it writes, and its version.</summary>
-public sealed record State(int Shape)
+public sealed record Build(int Shape)
 {
     /// <summary>This build.</summary>
-    public static State Latest { get; } = new(1);
+    public static Build Latest { get; } = new(1);
 
     /// <summary>This build's version as a plain three-part number.</summary>
-    public string VersionText => typeof(State).Assembly.GetName().Version?.ToString(3) ?? "1.0.0";
+    public string VersionText => typeof(Build).Assembly.GetName().Version?.ToString(3) ?? "1.0.0";
 }
