@@ -60,7 +60,7 @@ public sealed class SaleRepository
     /// is a connection to be had. The shell's own rule turned around:
     /// where loading a half-list is worse than refusing to load, making
     /// a sale is never worse than having written a number in the wrong
-    /// place first. Nothing here knows about the network (§2.1); the
+    /// place first. Nothing here knows about the network; the
     /// question is put to it.</summary>
     private async System.Threading.Tasks.Task<(string InvoiceNo, bool Pending)> NumberAsync()
     {
@@ -237,10 +237,10 @@ public sealed class SaleRepository
     /// <summary>
     /// Writes a bill and, in the same transaction, removes the goods
     /// from the store — that withdrawal is a <see cref="StockMove"/>
-    /// of kind Sale (§4.4), never an assignment (§3.2.4). The removal
+    /// of kind Sale, never an assignment. The removal
     /// sits inside the transaction that writes the bill because a bill
     /// whose goods have not left would let the same goods be sold
-    /// twice, which is the drift the ledger exists to end (§1.3.1).
+    /// twice, which is the drift the ledger exists to end.
     /// </summary>
     public int Create(IReadOnlyList<DraftLine> lines, PaymentMode paymentMode,
         int? partyId = null, double billDiscount = 0, double paidAmount = 0,
