@@ -82,7 +82,7 @@ public static class StarterPacks
         {
             // Order of choice: the item's own unit code, then the pack default, then whichever
             // unit the dictionary gives first.
-            var unitId = unitIdByCode.TryGetValue(item.UnitCode, out var code) ? code
+            var unitId = unitIdByCode.TryGetValue(item.UnitCode, out var ownUnitId) ? ownUnitId
                 : unitIdByCode.TryGetValue(pack.DefaultUnitCode, out var fallback) ? fallback
                 : unitIdByCode.Values.FirstOrDefault();
             // An id of 0 here only comes from FirstOrDefault on an empty unit list. Every later
