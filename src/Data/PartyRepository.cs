@@ -72,8 +72,8 @@ public sealed class PartyRepository
         cmd.ExecuteNonQuery();
         // last_insert_rowid is per connection, so this only gives the new id when _db runs both
         // commands on the same connection with no insert in between.
-        using var id = _db.Command("SELECT last_insert_rowid()");
-        return Convert.ToInt32(id.ExecuteScalar());
+        using var idCmd = _db.Command("SELECT last_insert_rowid()");
+        return Convert.ToInt32(idCmd.ExecuteScalar());
     }
 
     public void Update(int id, string name, PartyKind kind, string phone, string email, string address, string? gstin, double openingBalance)
