@@ -15,7 +15,7 @@ public sealed class SyncApplier
     /// Maps a local foreign-key column to the payload field that carries the referenced row's sync
     /// id, and to the table where that sync id is turned back into a local id.
     /// </summary>
-    private static readonly Dictionary<string, (string Table, string Column)> References = new()
+    private static readonly Dictionary<string, (string Table, string Json)> References = new()
     {
         ["unit_id"] = ("units", "unitSyncId"),
         ["base_unit_id"] = ("units", "baseUnitSyncId"),
@@ -235,7 +235,7 @@ public sealed class SyncApplier
         {
             // Reference sync-id fields were handled above as foreign keys, and nested arrays
             // belong to child tables. Neither one maps to a column here.
-            if (name is "items" or "moves" || References.Values.Any(r => r.Column == name))
+            if (name is "items" or "moves" || References.Values.Any(r => r.Json == name))
             {
                 continue;
             }
