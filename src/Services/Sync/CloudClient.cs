@@ -46,8 +46,7 @@ public sealed class CloudClient : IDisposable
     /// </summary>
     private static string Complaint(JsonNode? body, HttpStatusCode status, string what)
     {
-        var detail = body?["error"]?.GetValue<string>();
-        return detail ?? body?["detail"]?.GetValue<string>() ?? $"{what} ({(int)status}).";
+        return body?["error"]?.GetValue<string>() ?? body?["detail"]?.GetValue<string>() ?? $"{what} ({(int)status}).";
     }
 
     public string? BaseUrl => Blank(_db.GetSetting(UrlKey));
@@ -242,8 +241,7 @@ public sealed class CloudClient : IDisposable
             var body = await ReadJsonAsync(response, cancellationToken);
             if (!response.IsSuccessStatusCode)
             {
-                var detail = Complaint(body, response.StatusCode, "Sync failed");
-                return CloudOutcome.Failed(detail);
+                return CloudOutcome.Failed(Complaint(body, response.StatusCode, "Sync failed"));
             }
             if (body == null) return CloudOutcome.Failed("The server sent nothing back.");
 
