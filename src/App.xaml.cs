@@ -106,7 +106,7 @@ public partial class App : System.Windows.Application
         var incompatibleWith = new UpgradeCheck().Check(Db);
         if (incompatibleWith != null)
         {
-            Services.Upgrade.RefuseWindow.Ask(incompatibleWith, State.Latest.VersionText);
+            Services.Upgrade.RefuseWindow.Show(incompatibleWith, State.Latest.VersionText);
             Shutdown();
             return;
         }

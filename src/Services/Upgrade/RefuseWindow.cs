@@ -6,7 +6,7 @@ namespace IxroVio.Services.Upgrade;
 public static class RefuseWindow
 {
     /// <summary>Tells the user this version will not open the file; the caller then shuts down.</summary>
-    public static void Ask(string incompatibleWith, string latestVersionText) =>
+    public static void Show(string incompatibleWith, string latestVersionText) =>
         MessageBox.Show(
             $"This shop's data was last written by {incompatibleWith}." + Environment.NewLine + Environment.NewLine +
             $"This is version {latestVersionText}, which will not open it. Install the newer version to carry on.",
