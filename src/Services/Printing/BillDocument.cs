@@ -72,7 +72,7 @@ public sealed record BillDocument(
         // Collected while the bill is read line by line — the slip's own slab table comes
         // from the stored lines, not from the current product master.
         var slabs = new Dictionary<double, TaxSlab>();
-        var exempt = 0.0;
+        var taxableTotal = 0.0;
         var linesTax = 0.0;
 
         using (var cmd = db.Command(
@@ -125,7 +125,7 @@ public sealed record BillDocument(
 
                 // Every line's pre-tax value is added here, taxed or not, before the skip below.
                 // So Taxable is the whole bill's pre-tax value.
-                exempt += taxable;
+                taxableTotal += taxable;
                 linesTax += tax;
                 // Zero-rate lines and lines with no stored tax add no slab row but still count in
                 // Taxable above.
@@ -176,7 +176,7 @@ public sealed record BillDocument(
             PaymentMode: Words(sale.PaymentMode),
             Footer: footer,
             UpiId: db.GetSetting("upi_id_v1") ?? "",
-            Taxable: exempt * share,
+            Taxable: taxableTotal * share,
             Slabs: slabs.Values.OrderBy(s => s.RatePct).Select(s => s with { Taxable = s.Taxable * share, Tax = s.Tax * share }).ToList(),
             InterState: Gst.IsInterState(gstin, partyGstin),
             PartyGstin: partyGstin);
