@@ -46,26 +46,26 @@ public sealed class StockInImportService
 
             // The first row is always taken as headings and never as data, so data lines start at
             // index 1.
-            var first = ProductImportService.MapColumns(cells[0], Headers);
-            var barcode = At(first, "barcode");
-            var itemNo = At(first, "itemno");
-            var nameAt = At(first, "name");
+            var columns = ProductImportService.MapColumns(cells[0], Headers);
+            var barcodeColumn = At(columns, "barcode");
+            var itemNoColumn = At(columns, "itemno");
+            var nameColumn = At(columns, "name");
 
             // One identifying column is enough here; a line still needs a value in one of them to
             // be usable.
-            if (barcode < 0 && itemNo < 0 && nameAt < 0)
+            if (barcodeColumn < 0 && itemNoColumn < 0 && nameColumn < 0)
                 return new StockInImportResult(Array.Empty<StockInImportRow>(),
                     "No column in that file says which item a line is. The first row should be the headings — something like: Barcode, Item name, Quantity, Cost.");
 
-            var qty = At(first, "qty");
-            if (qty < 0)
+            var qtyColumn = At(columns, "qty");
+            if (qtyColumn < 0)
                 return new StockInImportResult(Array.Empty<StockInImportRow>(),
                     "No column in that file looks like a quantity, so there is nothing to take into stock. Add a heading called Quantity.");
 
-            var rate = At(first, "rate");
-            var expiry = At(first, "expiry");
-            var salePrice = At(first, "saleprice");
-            var gstIdx = At(first, "gst");
+            var rateColumn = At(columns, "rate");
+            var expiryColumn = At(columns, "expiry");
+            var salePriceColumn = At(columns, "saleprice");
+            var gstColumn = At(columns, "gst");
 
             var rows = new List<StockInImportRow>();
             for (var i = 1; i < cells.Count; i++)
@@ -74,38 +74,38 @@ public sealed class StockInImportService
                 // A fully blank line is dropped without a row, so the row numbers shown skip it.
                 if (cellRow.All(c => c.Trim().Length == 0)) continue;
 
-                var bc = Cell(cellRow, barcode);
-                var no = Cell(cellRow, itemNo);
-                var nm = Cell(cellRow, nameAt);
+                var barcode = Cell(cellRow, barcodeColumn);
+                var itemNo = Cell(cellRow, itemNoColumn);
+                var name = Cell(cellRow, nameColumn);
                 // The label shown for a line: its name, else its barcode, else its item number.
-                var label = new[] { nm, bc, no }.FirstOrDefault(v => v.Length > 0) ?? string.Empty;
+                var label = new[] { name, barcode, itemNo }.FirstOrDefault(v => v.Length > 0) ?? string.Empty;
                 // A missing or unreadable quantity becomes 0, which the note below flags rather
                 // than dropping the line.
-                var q = ProductImportService.Num(Cell(cellRow, qty)) ?? 0;
-                var r = rate >= 0 ? ProductImportService.Num(Cell(cellRow, rate)) : (double?)null;
-                var exp = expiry >= 0 ? Date(Cell(cellRow, expiry)) : null;
+                var qty = ProductImportService.Num(Cell(cellRow, qtyColumn)) ?? 0;
+                var rate = rateColumn >= 0 ? ProductImportService.Num(Cell(cellRow, rateColumn)) : (double?)null;
+                var expiry = expiryColumn >= 0 ? Date(Cell(cellRow, expiryColumn)) : null;
 
-                var match = Find(shelf, bc, no, nm);
+                var match = Find(shelf, barcode, itemNo, name);
                 /// <summary>A barcode that no product holds yet is a NEW item, given one.
                 /// Giving the new item that barcode is what keeps this same stock-in
                 /// safe to repeat: the next import of the same file finds it — and its
                 /// stock with it.</summary>
-                var newBarcode = match == null && bc.Length > 0 ? bc : null;
+                var newBarcode = match == null && barcode.Length > 0 ? barcode : null;
                 // Only the first problem found is noted; a line is usable exactly when this stays
                 // null.
                 string? note =
                     label.Length == 0 ? "Nothing on this line says which item it is"
                     : match == null && newBarcode == null ? "No item here matches that, and there is no barcode to make a new one from"
-                    : q <= 0 ? "No quantity we could read"
+                    : qty <= 0 ? "No quantity we could read"
                     : null;
 
                 // The reported row number counts from 1 and includes the heading, so the third
                 // entry in cells is row 3.
                 rows.Add(new StockInImportRow(
-                    i + 1, label, match, q, r, exp, note, newBarcode,
-                    newBarcode != null ? (nm.Length > 0 ? nm : newBarcode) : null,
-                    salePrice >= 0 ? ProductImportService.Num(Cell(cellRow, salePrice)) : null,
-                    gstIdx >= 0 ? ProductImportService.Num(Cell(cellRow, gstIdx)) : null));
+                    i + 1, label, match, qty, rate, expiry, note, newBarcode,
+                    newBarcode != null ? (name.Length > 0 ? name : newBarcode) : null,
+                    salePriceColumn >= 0 ? ProductImportService.Num(Cell(cellRow, salePriceColumn)) : null,
+                    gstColumn >= 0 ? ProductImportService.Num(Cell(cellRow, gstColumn)) : null));
             }
 
             return new StockInImportResult(rows, null);
