@@ -82,7 +82,7 @@ public sealed class StockInImportService
                 // A missing or unreadable quantity becomes 0, which the note below flags rather
                 // than dropping the line.
                 var qty = ProductImportService.Num(Cell(cellRow, qtyColumn)) ?? 0;
-                var rate = rateColumn >= 0 ? ProductImportService.Num(Cell(cellRow, rateColumn)) : (double?)null;
+                var rate = rateColumn >= 0 ? ProductImportService.Num(Cell(cellRow, rateColumn)) : null;
                 var expiry = expiryColumn >= 0 ? Date(Cell(cellRow, expiryColumn)) : null;
 
                 var match = Find(shelf, barcode, itemNo, name);
