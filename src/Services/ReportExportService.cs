@@ -99,10 +99,10 @@ public sealed class ReportExportService
     }
 
     private static void Rows(XLWorkbook workbook, string title, IReadOnlyList<ReportLine> lines,
-        string a, string b, string c)
+        string nameHeading, string qtyHeading, string amountHeading)
     {
         var sheet = workbook.AddWorksheet(title);
-        Head(sheet, a, b, c);
+        Head(sheet, nameHeading, qtyHeading, amountHeading);
         var row = 2;
         foreach (var line in lines)
         {
