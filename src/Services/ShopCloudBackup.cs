@@ -108,11 +108,11 @@ public sealed class ShopCloudBackup
         // Written from the open database, so the upload is a complete file
         // even while bills are being made. Copying the live file itself can
         // hand over a backup with pages still missing from it.
-        var exported = new BackupService(_db).Export(path);
+        var exportError = new BackupService(_db).Export(path);
         // Export returns null when it worked and an error text when it did not. A failed copy
         // returns before anything is sent.
-        if (exported is not null)
-            return (false, $"Could not make a copy: {exported}");
+        if (exportError is not null)
+            return (false, $"Could not make a copy: {exportError}");
 
         try
         {
