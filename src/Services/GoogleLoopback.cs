@@ -56,7 +56,6 @@ public static class GoogleLoopback
             // The task has already completed here, so awaiting it only unwraps the request.
             var context = await incoming;
             var code = context.Request.QueryString["code"];
-            var denied = context.Request.QueryString["error"];
             // The browser gets a page whether or not a code came back, so a refusal doesn't leave
             // its tab hanging.
             await AnswerAsync(context, success: code != null);
