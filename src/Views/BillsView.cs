@@ -50,7 +50,7 @@ public partial class BillsView : UserControl, IRefreshable
               $"₹{confirmed.Sum(b => b.Total):N2}" +
               (_bills.Count > confirmed.Count ? $" · {_bills.Count - confirmed.Count} CANCELLED" : "");
 
-        Grid.ItemsSource = _bills.Select(b => new BillRowOut(
+        Grid.ItemsSource = _bills.Select(b => new PastBillRow(
             InvoiceNo: b.DisplayNo,
             When: b.OccurredAt.ToString("dd MMM, h:mm tt"),
             Customer: b.PartyId is int party && names.TryGetValue(party, out var name) ? name : "—",
@@ -82,7 +82,7 @@ public partial class BillsView : UserControl, IRefreshable
 
     void Selected(object sender, SelectionChangedEventArgs e)
     {
-        if (Grid.SelectedItem is BillRowOut row)
+        if (Grid.SelectedItem is PastBillRow row)
             Show(row.Id);
     }
 
@@ -103,8 +103,8 @@ public partial class BillsView : UserControl, IRefreshable
         var cancelled = _chosen.Status == DocStatus.Cancelled;
         var pending = _chosen.NumberPending;
         ChosenText.Text = cancelled ? $"{_chosen.DisplayNo} — CANCELLED" : _chosen.DisplayNo;
-        // Falls back to 58 columns when the width setting is missing or not a number.
-        var columns = int.TryParse(App.Db.GetSetting("printer_width_v1"), out var w) ? w : 58;
+        // Falls back to 58 mm when the width setting is missing or not a number.
+        var paperWidth = int.TryParse(App.Db.GetSetting("printer_width_v1"), out var w) ? w : 58;
 
         // A bill with no number cannot be printed or sent yet — nothing has
         // handed it one, and it must not wear a placeholder on paper. The
@@ -115,7 +115,7 @@ public partial class BillsView : UserControl, IRefreshable
         SlipText.Text = pending
             ? "This bill has no number yet.\r\n\r\nIt gets one from the server at the next sync, and can be printed or sent then."
             : document is null ? string.Empty
-            : ThermalPrinter.Preview(document, ThermalPrinter.Columns(columns));
+            : ThermalPrinter.Preview(document, ThermalPrinter.Columns(paperWidth));
         // A cancelled bill allows nothing. A bill still waiting for its number may be corrected or
         // cancelled but not printed, saved or sent.
         Allow(!cancelled && !pending, !cancelled);
@@ -145,7 +145,7 @@ public partial class BillsView : UserControl, IRefreshable
             Say("No printer is set up yet — choose one under Settings.");
             return;
         }
-        var columns = int.TryParse(App.Db.GetSetting("printer_width_v1"), out var w) ? w : 58;
+        var paperWidth = int.TryParse(App.Db.GetSetting("printer_width_v1"), out var w) ? w : 58;
         var document = BillDocument.Load(App.Db, _chosen.Id,
             App.Db.GetSetting("bill_footer_line_v1") ?? string.Empty);
         if (document is null)
@@ -154,7 +154,7 @@ public partial class BillsView : UserControl, IRefreshable
             return;
         }
         // A non-null result is the printer's error text.
-        if (ThermalPrinter.Print(printer, document, columns) is { } error)
+        if (ThermalPrinter.Print(printer, document, paperWidth) is { } error)
             Say("The printer said: " + error);
     }
 
@@ -329,4 +329,4 @@ public partial class BillsView : UserControl, IRefreshable
 }
 
 /// <summary>One line in the list of past bills.</summary>
-public sealed record BillRowOut(string InvoiceNo, string When, string Customer, string Total, string Standing, int Id);
+public sealed record PastBillRow(string InvoiceNo, string When, string Customer, string Total, string Standing, int Id);
