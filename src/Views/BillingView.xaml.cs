@@ -294,7 +294,7 @@ public partial class BillingView : UserControl, IRefreshable
         if (e is MouseButtonEventArgs m && FindAncestor<ListBoxItem>(m.OriginalSource as DependencyObject) is null)
             return;
 
-        if (MatchList.SelectedItem is Match m3) Add(m3.Row);
+        if (MatchList.SelectedItem is Match match) Add(match.Row);
     }
 
     void Add(ProductWithStock? row)
