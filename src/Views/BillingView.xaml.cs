@@ -692,7 +692,7 @@ public partial class BillingView : UserControl, IRefreshable
             // The subtotal is rounded before the percent is taken, so the discount agrees with the
             // Subtotal row.
             var subtotal = Math.Round(_lines.Sum(l => l.LineTotal), 2);
-            var percent = (DiscountKind as ComboBox)?.SelectedIndex == 1;
+            var percent = DiscountKind.SelectedIndex == 1;
             // A percent discount scales the rounded subtotal, and either kind is capped at it. For
             // example, 10 on a 250.00 subtotal gives 25.00, while a flat 300 on 250.00 gives
             // 250.00, so the total bottoms out at zero.
@@ -745,7 +745,7 @@ public partial class BillingView : UserControl, IRefreshable
         LnTaxText.Text = $"+₹{gstOnTop:N2}";
         RowRnd.Visibility = Math.Abs(roundOff) > 0.004 ? Visibility.Visible : Visibility.Collapsed;
         LnRndText.Text = $"{(roundOff >= 0 ? "+₹" : "−₹")}{Math.Abs(roundOff):N2}";
-        DiscountNote.Text = (DiscountKind as ComboBox)?.SelectedIndex == 1 && discount > 0.004
+        DiscountNote.Text = DiscountKind.SelectedIndex == 1 && discount > 0.004
             ? $"₹{discount:N2} OFF" : "";
 
         // Keep Paid tracking the total until the shopkeeper types a different number.
@@ -1531,7 +1531,7 @@ public partial class BillingView : UserControl, IRefreshable
         CustomerSearchBox.Clear();
         DrawCustomer();
         BillDiscountBox.Clear();
-        (DiscountKind as ComboBox)!.SelectedIndex = 0; // back to flat, not percent
+        DiscountKind.SelectedIndex = 0; // back to flat, not percent
         PayCash.IsChecked = true;
         _paidEditedByHand = false;
         Hide();
