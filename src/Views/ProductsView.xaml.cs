@@ -449,7 +449,7 @@ public partial class ProductsView : UserControl, IRefreshable
         var mfgDate = MfgPicker.SelectedDate;
         var expiryDate = ExpiryPicker.SelectedDate;
         // The order is checked only when both dates are given; either date alone is accepted.
-        if (mfgDate is { } mStart && expiryDate is { } expiryEnd && expiryEnd < mStart)
+        if (mfgDate is { } made && expiryDate is { } expires && expires < made)
         {
             Say("That expiry is before the manufacturing date.");
             return;
@@ -470,7 +470,7 @@ public partial class ProductsView : UserControl, IRefreshable
             // box gives 0.
             _products.Create(name, unit.Id, price, Money(StockBox.Text) ?? 0, Money(CostBox.Text) ?? 0,
                 categoryId, IconBox.Text, TrackBox.IsChecked == true, barcode, Money(MrpBox.Text),
-                HsnBox.Text, PackBox.Text, RackBox.Text, SkuBox.Text, TaxBox.SelectedItem is double taxRate2 ? taxRate2 : 0,
+                HsnBox.Text, PackBox.Text, RackBox.Text, SkuBox.Text, TaxBox.SelectedItem is double taxRate ? taxRate : 0,
                 Money(LowBox.Text), expiryDate, mfgDate);
             Refresh();
             // Clears the form so the next item can be typed straight away.
