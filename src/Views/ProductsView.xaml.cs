@@ -378,9 +378,8 @@ public partial class ProductsView : UserControl, IRefreshable
         GodownPanel.Visibility = Visibility.Collapsed;
         _placedProduct = null;
         ShowTaxField();
-        var defaultRate = App.Db.GetSetting("tax_default_rate_pct_v1");
         // A missing or unreadable default rate falls back to 0%.
-        SelectTaxRate(double.TryParse(defaultRate, out var rate) ? rate : 0);
+        SelectTaxRate(double.TryParse(App.Db.GetSetting("tax_default_rate_pct_v1"), out var rate) ? rate : 0);
         StockLabel.Text = "OPENING STOCK";
         StockBox.Text = "0";
         StockBox.IsEnabled = true;
