@@ -18,7 +18,7 @@ public partial class MoveStockWindow : Window
             : $"{Name}  ·  {Qty.ToString("0.##", CultureInfo.InvariantCulture)}";
     }
 
-    private readonly List<Choice> _canTake;  // every place this can go
+    private readonly List<Choice> _destinations;  // every place this can go
 
     // Where to take it from and put it. A null GodownId means "not in any godown".
     public int? FromGodownId { get; private set; }
@@ -35,19 +35,19 @@ public partial class MoveStockWindow : Window
         Heading.Text = "Move " + product.Name;
 
         // From: only places that actually hold some.
-        var have = standing.Where(s => s.Qty > 0)
+        var sources = standing.Where(s => s.Qty > 0)
                            .Select(s => new Choice(s.GodownId, s.GodownName, s.Qty))
                            .ToList();
 
         // To: every godown, plus the "not in any godown" place when the stock lists one.
-        var wanted = godowns.Select(g => new Choice(g.Id, g.Name,
+        var destinations = godowns.Select(g => new Choice(g.Id, g.Name,
                                 standing.FirstOrDefault(s => s.GodownId == g.Id)?.Qty ?? 0)).ToList();
         // A not-in-any-godown row keeps its quantity, so its label shows what is sitting there,
         // like a godown's.
-        wanted.AddRange(standing.Where(s => s.IsUnplaced).Select(s => new Choice(null, s.GodownName, s.Qty)));
+        destinations.AddRange(standing.Where(s => s.IsUnplaced).Select(s => new Choice(null, s.GodownName, s.Qty)));
 
-        _canTake        = wanted;
-        FromBox.ItemsSource = have;
+        _destinations   = destinations;
+        FromBox.ItemsSource = sources;
         // If no place holds any stock the From list is empty, nothing is selected, and Move only
         // says to pick both places.
         FromBox.SelectedIndex = 0;
@@ -69,13 +69,13 @@ public partial class MoveStockWindow : Window
 
         // From and To never offer the same place, and the not-in-any-godown place is compared by
         // its null id the same way.
-        var pick = _canTake.Where(p => p.GodownId != from.GodownId).ToList();
-        ToBox.ItemsSource = pick;
+        var choices = _destinations.Where(p => p.GodownId != from.GodownId).ToList();
+        ToBox.ItemsSource = choices;
         // Keep the same destination while they re-pick "from" — it wasn't meant
         // to be asked about again.
-        ToBox.SelectedItem = pick.FirstOrDefault(p => p.GodownId == wasGoingTo)
-                             ?? pick.FirstOrDefault(p => p.GodownId != null)
-                             ?? pick.FirstOrDefault();
+        ToBox.SelectedItem = choices.FirstOrDefault(p => p.GodownId == wasGoingTo)
+                             ?? choices.FirstOrDefault(p => p.GodownId != null)
+                             ?? choices.FirstOrDefault();
     }
 
     private void FromChanged(object sender, SelectionChangedEventArgs e) => DrawDestinations();
