@@ -315,8 +315,8 @@ public partial class BulkAddWindow {
         foreach (var row in ready) {
             if (row.ExistingProductId is { } productId) {
                 // Already on the shelf: the typed count goes in, and the price is NOT touched
-                if (Money(row.Stock) is > 0 and var atHand) {
-                    _products.AdjustStock(productId, atHand, "Added via Add several items");
+                if (Money(row.Stock) is > 0 and var incoming) {
+                    _products.AdjustStock(productId, incoming, "Added via Add several items");
                     Added++;
                 }
 
