@@ -61,7 +61,7 @@ public partial class ReportsView : UserControl, IRefreshable
             .Select(l => new { l.Name, Qty = $"{l.Qty:0.##}", Amount = $"₹{l.Amount:N2}" })
             .ToList();
         TopGrid.ItemsSource = top;
-        Empty(TopGrid, TopEmpty, top.Count);
+        ShowRowsOrEmpty(TopGrid, TopEmpty, top.Count);
 
         ExpenseGrid.ItemsSource = _reports.ExpensesByCategory(from, to, MoneyDirection.MoneyOut)
             .Select(l => new { l.Name, Amount = $"₹{l.Amount:N2}" })
@@ -81,13 +81,13 @@ public partial class ReportsView : UserControl, IRefreshable
             .Select(l => new { l.Name, Qty = $"{l.Qty:0.##}" })
             .ToList();
         StockGrid.ItemsSource = low;
-        Empty(StockGrid, StockEmpty, low.Count);
+        ShowRowsOrEmpty(StockGrid, StockEmpty, low.Count);
 
         var owed = _reports.Outstanding()
             .Select(l => new { l.Name, Amount = $"₹{l.Amount:N2}" })
             .ToList();
         OwedGrid.ItemsSource = owed;
-        Empty(OwedGrid, OwedEmpty, owed.Count);
+        ShowRowsOrEmpty(OwedGrid, OwedEmpty, owed.Count);
 
         RefreshExpiry();
         RefreshTax();
@@ -124,7 +124,7 @@ public partial class ReportsView : UserControl, IRefreshable
             })
             .ToList();
         ExpiryGrid.ItemsSource = rows;
-        Empty(ExpiryGrid, ExpiryEmpty, rows.Count);
+        ShowRowsOrEmpty(ExpiryGrid, ExpiryEmpty, rows.Count);
     }
 
     // ── tax ────────────────────────────────────────────────
@@ -169,7 +169,7 @@ public partial class ReportsView : UserControl, IRefreshable
             })
             .ToList();
         TaxSlabGrid.ItemsSource = slabs;
-        Empty(TaxSlabGrid, TaxSlabEmpty, slabs.Count);
+        ShowRowsOrEmpty(TaxSlabGrid, TaxSlabEmpty, slabs.Count);
 
         TaxEntryGrid.ItemsSource = report.Entries
             .Select(e => new
@@ -207,7 +207,7 @@ public partial class ReportsView : UserControl, IRefreshable
         // The last 7 days are today and the six days before it, with an exclusive end at
         // tomorrow's midnight. Run on the 15th at 10:00, this gives the 9th 00:00 up to the 16th
         // 00:00.
-        if (ThisWeek.IsChecked == true) return (now.Date.AddDays(-6), now.Date.AddDays(1));
+        if (LastSevenDays.IsChecked == true) return (now.Date.AddDays(-6), now.Date.AddDays(1));
         if (ThisMonth.IsChecked == true) return ReportRepository.Month(now);
         return ReportRepository.Day(now);
     }
@@ -248,7 +248,7 @@ public partial class ReportsView : UserControl, IRefreshable
 
     private string PeriodWord()
     {
-        if (ThisWeek.IsChecked == true) return "last 7 days";
+        if (LastSevenDays.IsChecked == true) return "last 7 days";
         if (ThisMonth.IsChecked == true) return "this month";
         return "today";
     }
@@ -541,7 +541,7 @@ public partial class ReportsView : UserControl, IRefreshable
     /// Grids read as empty by simply having no rows. A blank table under
     /// a heading says nothing; a sentence says what is missing and why.
     /// </summary>
-    private static void Empty(UIElement grid, UIElement message, int count)
+    private static void ShowRowsOrEmpty(UIElement grid, UIElement message, int count)
     {
         // Exactly one of the pair is visible: the grid when there are rows, the sentence when
         // there are none.
