@@ -80,7 +80,7 @@ public partial class ReturnsView : UserControl, IRefreshable
         SettlePanel.Children.Clear();
         // The first entry in the list is the default settlement, so the order of Settlements
         // matters: customers default to cash back, suppliers to coming off what is owed.
-        _settlement = words.Settlements[0].Item1;
+        _settlement = words.Settlements[0].Settlement;
 
         foreach (var (kind, label, note) in words.Settlements)
         {
@@ -241,7 +241,7 @@ public partial class ReturnsView : UserControl, IRefreshable
         }
 
         double total;
-        string noteNo;
+        string billNo;
         try
         {
             _returns.Save(Direction, _doc, _doc.PartyId, lines, _settlement);
@@ -259,14 +259,14 @@ public partial class ReturnsView : UserControl, IRefreshable
         // grid before the message is built.
         total = lines.Sum(l => l.Total);
         // Read the bill number now, because Refresh below sets _doc to null and clears the lines.
-        noteNo = _doc.No;
+        billNo = _doc.No;
 
         // Reload before reporting, so the note just written is not offered up
         // for a second return an instant later.
         Refresh();
         Say(Direction == ReturnDirection.ToSupplier
-            ? $"₹{total:N2} going back to the supplier on {noteNo}."
-            : $"₹{total:N2} taken back off {noteNo}.", true);
+            ? $"₹{total:N2} going back to the supplier on {billNo}."
+            : $"₹{total:N2} taken back off {billNo}.", true);
     }
 
     private void Say(string message, bool ok)
