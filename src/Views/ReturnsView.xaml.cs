@@ -240,8 +240,6 @@ public partial class ReturnsView : UserControl, IRefreshable
             return;
         }
 
-        double total;
-        string billNo;
         try
         {
             _returns.Save(Direction, _doc, _doc.PartyId, lines, _settlement);
@@ -257,9 +255,9 @@ public partial class ReturnsView : UserControl, IRefreshable
 
         // The total is summed from the saved lines, not from the grid, since Refresh empties the
         // grid before the message is built.
-        total = lines.Sum(l => l.Total);
+        var total = lines.Sum(l => l.Total);
         // Read the bill number now, because Refresh below sets _doc to null and clears the lines.
-        billNo = _doc.No;
+        var billNo = _doc.No;
 
         // Reload before reporting, so the note just written is not offered up
         // for a second return an instant later.
