@@ -715,8 +715,8 @@ public partial class SettingsView : UserControl, IRefreshable
         // One category a line.
         var lines = PasteBox.Text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
         // Blank lines are dropped by the split, and the rest are trimmed and de-duplicated in
-        // Create.
-        Create(lines, "pasted");
+        // CreateCategories.
+        CreateCategories(lines, "pasted");
         PasteBox.Clear();
         PastePanel.Visibility = Visibility.Collapsed;
     }
@@ -752,7 +752,7 @@ public partial class SettingsView : UserControl, IRefreshable
                 if (i == 0 && headings.Contains(first.ToLowerInvariant())) continue;
                 names.Add(first);
             }
-            Create(names, Path.GetFileName(dialog.FileName));
+            CreateCategories(names, Path.GetFileName(dialog.FileName));
         }
         catch (Exception ex)
         {
@@ -760,7 +760,7 @@ public partial class SettingsView : UserControl, IRefreshable
         }
     }
 
-    private void Create(IEnumerable<string> names, string source)
+    private void CreateCategories(IEnumerable<string> names, string source)
     {
         var products = new ProductRepository(App.Db);
         // The number added is the change in the category count, not the number of calls. Names the
