@@ -236,8 +236,7 @@ public partial class SettingsView : UserControl, IRefreshable
         TaxRateOptionsBox.Text = string.Join(", ", Gst.ParseRateOptions(optionsRaw).Select(Pct));
         TaxRateBox.Items.Clear();
         foreach (var option in Gst.ParseRateOptions(optionsRaw)) TaxRateBox.Items.Add(Pct(option));
-        var active = TaxRate();
-        TaxRateBox.Text = Pct(active);
+        TaxRateBox.Text = Pct(TaxRate());
         TaxPanel.Visibility = on ? Visibility.Visible : Visibility.Collapsed;
         ShowTaxExample();
     }
@@ -1120,8 +1119,7 @@ public partial class SettingsView : UserControl, IRefreshable
         // This does nothing while Refresh is filling the list, or when the selection is not a
         // Store.
         if (_fillingBillingAs || BillingAsBox.SelectedItem is not Store chosen) return;
-        var stores = new StoreRepository(App.Db);
-        stores.Choose(chosen.SyncId);
+        new StoreRepository(App.Db).Choose(chosen.SyncId);
         (Window.GetWindow(this) as MainWindow)?.RefreshAll();
     }
 
