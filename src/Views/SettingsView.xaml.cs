@@ -516,7 +516,7 @@ public partial class SettingsView : UserControl, IRefreshable
                 Say(BackupSaidBox, BackupSaidText, "Nothing came back from Google. Nothing was changed.", ok: false);
                 return;
             }
-            var connected = await new GoogleDriveAuth(App.Db).ExchangeAsync(consent.Value.Item1, consent.Value.Item2);
+            var connected = await new GoogleDriveAuth(App.Db).ExchangeAsync(consent.Value.Code, consent.Value.RedirectUri);
             Say(BackupSaidBox, BackupSaidText,
                 connected ? "Connected. Try \"Send a copy now\"." : "Google would not finish connecting. Try again.",
                 ok: connected);
