@@ -236,8 +236,7 @@ public partial class SettingsView : UserControl, IRefreshable
         TaxRateOptionsBox.Text = string.Join(", ", Gst.ParseRateOptions(optionsRaw).Select(Pct));
         TaxRateBox.Items.Clear();
         foreach (var option in Gst.ParseRateOptions(optionsRaw)) TaxRateBox.Items.Add(Pct(option));
-        var active = TaxRate();
-        TaxRateBox.Text = Pct(active);
+        TaxRateBox.Text = Pct(TaxRate());
         TaxPanel.Visibility = on ? Visibility.Visible : Visibility.Collapsed;
         ShowTaxExample();
     }
@@ -517,7 +516,7 @@ public partial class SettingsView : UserControl, IRefreshable
                 Say(BackupSaidBox, BackupSaidText, "Nothing came back from Google. Nothing was changed.", ok: false);
                 return;
             }
-            var connected = await new GoogleDriveAuth(App.Db).ExchangeAsync(consent.Value.Item1, consent.Value.Item2);
+            var connected = await new GoogleDriveAuth(App.Db).ExchangeAsync(consent.Value.Code, consent.Value.RedirectUri);
             Say(BackupSaidBox, BackupSaidText,
                 connected ? "Connected. Try \"Send a copy now\"." : "Google would not finish connecting. Try again.",
                 ok: connected);
@@ -715,8 +714,8 @@ public partial class SettingsView : UserControl, IRefreshable
         // One category a line.
         var lines = PasteBox.Text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
         // Blank lines are dropped by the split, and the rest are trimmed and de-duplicated in
-        // Create.
-        Create(lines, "pasted");
+        // CreateCategories.
+        CreateCategories(lines, "pasted");
         PasteBox.Clear();
         PastePanel.Visibility = Visibility.Collapsed;
     }
@@ -752,7 +751,7 @@ public partial class SettingsView : UserControl, IRefreshable
                 if (i == 0 && headings.Contains(first.ToLowerInvariant())) continue;
                 names.Add(first);
             }
-            Create(names, Path.GetFileName(dialog.FileName));
+            CreateCategories(names, Path.GetFileName(dialog.FileName));
         }
         catch (Exception ex)
         {
@@ -760,7 +759,7 @@ public partial class SettingsView : UserControl, IRefreshable
         }
     }
 
-    private void Create(IEnumerable<string> names, string source)
+    private void CreateCategories(IEnumerable<string> names, string source)
     {
         var products = new ProductRepository(App.Db);
         // The number added is the change in the category count, not the number of calls. Names the
@@ -1120,8 +1119,7 @@ public partial class SettingsView : UserControl, IRefreshable
         // This does nothing while Refresh is filling the list, or when the selection is not a
         // Store.
         if (_fillingBillingAs || BillingAsBox.SelectedItem is not Store chosen) return;
-        var stores = new StoreRepository(App.Db);
-        stores.Choose(chosen.SyncId);
+        new StoreRepository(App.Db).Choose(chosen.SyncId);
         (Window.GetWindow(this) as MainWindow)?.RefreshAll();
     }
 
