@@ -195,7 +195,7 @@ public partial class MainWindow : Window
     {
         // Any value other than "accountOnly", including no setting at all, counts as working with
         // stock and shows Purchases.
-        var pharmacy = App.Db.GetSetting("mode_v1") != "accountOnly";
+        var withStock = App.Db.GetSetting("mode_v1") != "accountOnly";
         var session = App.Session;
 
         foreach (var (button, open) in new[]
@@ -203,7 +203,7 @@ public partial class MainWindow : Window
             (NavBilling, true),
             (NavBills, MayOpen(Bills)),
             (NavProducts, MayOpen(Products)),
-            (NavPurchases, MayOpen(Purchases) && pharmacy),
+            (NavPurchases, MayOpen(Purchases) && withStock),
             (NavReturns, MayOpen(Returns)),
             (NavCustomers, MayOpen(Customers)),
             (NavExpenses, MayOpen(Expenses)),
