@@ -31,7 +31,7 @@ public partial class MainWindow : Window
         InitializeComponent();
         // Runs before the Loaded handler has reread the session, so the first screen and the nav
         // buttons follow whatever App.Session held at startup.
-        Show("billing");
+        Show(Billing);
         ShowPlan();
         ApplyPermissions();
 
@@ -145,7 +145,7 @@ public partial class MainWindow : Window
         _bouncing = true;
         try { NavBilling.IsChecked = true; }
         finally { _bouncing = false; }
-        Show("billing");
+        Show(Billing);
 
         // Passes back whatever LoadForEdit returns. The fixed message is used only when the
         // counter did not end up on screen, for example after a refusal.
@@ -161,7 +161,7 @@ public partial class MainWindow : Window
         _bouncing = true;
         try { NavBilling.IsChecked = true; }
         finally { _bouncing = false; }
-        Show("billing");
+        Show(Billing);
     }
 
     /// <summary>
