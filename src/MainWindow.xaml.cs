@@ -31,7 +31,7 @@ public partial class MainWindow : Window
         InitializeComponent();
         // Runs before the Loaded handler has reread the session, so the first screen and the nav
         // buttons follow whatever App.Session held at startup.
-        Show("billing");
+        Show(Billing);
         ShowPlan();
         ApplyPermissions();
 
@@ -145,7 +145,7 @@ public partial class MainWindow : Window
         _bouncing = true;
         try { NavBilling.IsChecked = true; }
         finally { _bouncing = false; }
-        Show("billing");
+        Show(Billing);
 
         // Passes back whatever LoadForEdit returns. The fixed message is used only when the
         // counter did not end up on screen, for example after a refusal.
@@ -161,7 +161,7 @@ public partial class MainWindow : Window
         _bouncing = true;
         try { NavBilling.IsChecked = true; }
         finally { _bouncing = false; }
-        Show("billing");
+        Show(Billing);
     }
 
     /// <summary>
@@ -195,7 +195,7 @@ public partial class MainWindow : Window
     {
         // Any value other than "accountOnly", including no setting at all, counts as working with
         // stock and shows Purchases.
-        var pharmacy = App.Db.GetSetting("mode_v1") != "accountOnly";
+        var withStock = App.Db.GetSetting("mode_v1") != "accountOnly";
         var session = App.Session;
 
         foreach (var (button, open) in new[]
@@ -203,7 +203,7 @@ public partial class MainWindow : Window
             (NavBilling, true),
             (NavBills, MayOpen(Bills)),
             (NavProducts, MayOpen(Products)),
-            (NavPurchases, MayOpen(Purchases) && pharmacy),
+            (NavPurchases, MayOpen(Purchases) && withStock),
             (NavReturns, MayOpen(Returns)),
             (NavCustomers, MayOpen(Customers)),
             (NavExpenses, MayOpen(Expenses)),
