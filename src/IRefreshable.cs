@@ -1,6 +1,6 @@
 namespace IxroVio;
 
-/// <summary>Implemented by a view model whose data can be reloaded without rebuilding its view.</summary>
+/// <summary>Implemented by a screen whose data can be reloaded without rebuilding it.</summary>
 public interface IRefreshable
 {
     /// <summary>Reloads the view's data.</summary>

@@ -25,7 +25,7 @@ internal sealed record ReturnWords(
     string Title, string Placeholder, string Pick, string Went,
     string LinesHeader, string ValueLabel, string Save, string RestockColumn,
     string[] Reasons, string[] ScrapReasons,
-    string SettleLabel, (ReturnSettlement Settlement, string Was, string Now)[] Settlements,
+    string SettleLabel, (ReturnSettlement Settlement, string Label, string Note)[] Settlements,
     string UnpaidNote, string Footer);
 
 /// <summary>
