@@ -240,7 +240,7 @@ public static class ThermalPrinter
         foreach (var word in text.Split(' ', System.StringSplitOptions.RemoveEmptyEntries))
         {
             // A word is pushed to the next line only when the line already holds text. A single
-            // over-long word is cut to the width by line 217 instead.
+            // over-long word is cut to the width instead.
             if (line.Length > 0 && line.Length + 1 + word.Length > columns)
             {
                 yield return line.ToString();
