@@ -1411,13 +1411,13 @@ public partial class BillingView : UserControl, IRefreshable
         var roundDiff = Math.Round(totals.RoundOff, 2);
         if (Math.Abs(roundDiff) > 0.004)
             sb.AppendLine("Round off".PadRight(20) + $"{(roundDiff >= 0 ? "+" : "-")}₹{Math.Abs(roundDiff):N2}".PadLeft(10));
-        sb.AppendLine("TOTAL".PadRight(20) + $"₹{Total:N2}".PadLeft(10));
+        sb.AppendLine("TOTAL".PadRight(20) + $"₹{totals.Total:N2}".PadLeft(10));
         var mode = PayUpi.IsChecked == true ? "UPI" : PayCard.IsChecked == true ? "Card" :
                    PayBank.IsChecked == true ? "Bank" : PayCredit.IsChecked == true ? "Credit" : "Cash";
         sb.AppendLine(mode.PadRight(20) + $"₹{Paid:N2}".PadLeft(10));
-        var changeDue = Math.Round(Paid - Total, 2);
+        var changeDue = Math.Round(Paid - totals.Total, 2);
         if (changeDue > 0.004) sb.AppendLine("Returned".PadRight(20) + $"₹{changeDue:N2}".PadLeft(10));
-        var onCredit = Math.Round(Total - Paid, 2);
+        var onCredit = Math.Round(totals.Total - Paid, 2);
         if (onCredit > 0.004) sb.AppendLine("On credit".PadRight(20) + $"₹{onCredit:N2}".PadLeft(10));
         sb.AppendLine("----------------------------");
         sb.Append("   THANK YOU · VISIT AGAIN");
